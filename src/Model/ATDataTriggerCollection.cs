@@ -32,6 +32,7 @@ namespace CALBEREL.Atlas.Model
             }
 
             m_getData = a_getData;
+            RefreshData();
         }
 
         /// <summary>
