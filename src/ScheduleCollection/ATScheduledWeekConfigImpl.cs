@@ -117,7 +117,7 @@ namespace CALBEREL.Atlas.ScheduleCollection
             return new ATScheduledWeekReadonlyDto { TimeZoneInfo = _timeZoneInfo, Days = days, Exclusions = exclusions };
         }
 
-        public IATScheduledWeekWorker CreateWorker(object optionalSender = null, string workerName = null)
+        public IATScheduledWeekWorker CreateWorker(object optionalSender = null, string workerName = "UnnamedWorker")
         {
             if (!_daysMerged)
             {
@@ -637,6 +637,8 @@ namespace CALBEREL.Atlas.ScheduleCollection
         /// <returns></returns>
         private bool EqualDays(IReadOnlyList<IATScheduledDays> days)
         {
+            // This side is merged first, as the other side is by its GetDays.
+            GetDays();
             if (days.Count != _days.Count)
             {
                 return false;
@@ -673,6 +675,7 @@ namespace CALBEREL.Atlas.ScheduleCollection
         /// <returns></returns>
         private bool EqualExclusions(IReadOnlyList<IATScheduledExclusion> exclusions)
         {
+            GetExclusions();
             if (_exclusions.Count != exclusions.Count)
             {
                 return false;

@@ -123,7 +123,7 @@ namespace CALBEREL.Atlas.ScheduleCollection
             try
             {
                 DestroyTimer();
-                _days.Clear();
+                // _days is the config's live list, so it is left as it is.
                 _exclusions.Clear();
                 // Handlers are removed through the private list because the public remove accessor
                 // calls Verify and would throw once disposed.
