@@ -43,6 +43,15 @@ namespace CALBEREL.Atlas
             m_rs = a_message;
         }
 
+        /// <summary>
+        /// The error code; settable, so a code can be handed on to another exception.
+        /// </summary>
+        public new int HResult
+        {
+            get => base.HResult;
+            set => base.HResult = value;
+        }
+
         protected ATException(SerializationInfo a_info, StreamingContext a_context)
             : base(a_info, a_context)
         {

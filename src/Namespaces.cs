@@ -17,3 +17,13 @@ namespace CALBEREL.Atlas.Shell
     {
     }
 }
+
+namespace CALBEREL.Atlas.WCF
+{
+    /// <summary>
+    /// Namespace of the WCF helpers, imported by the connection settings manager.
+    /// </summary>
+    internal static class ATWcfNamespace
+    {
+    }
+}

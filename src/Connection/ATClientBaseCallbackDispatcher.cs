@@ -5,8 +5,7 @@ namespace CALBEREL.Atlas.Connection
     using System.Linq;
     using System.ServiceModel;
     using System.ServiceModel.Channels;
-    using Microsoft.Practices.Unity;
-    using Microsoft.Practices.Unity.Utility;
+    using Unity;
     using System.Threading;
 
     /// <summary>

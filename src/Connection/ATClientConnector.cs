@@ -4,7 +4,7 @@ using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.Resource;
 using CALBEREL.Atlas.TPL;
 using CALBEREL.Atlas.User;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -301,8 +301,14 @@ namespace CALBEREL.Atlas.Connection
                 }
 
                 // Waits for Open itself first. The handler may already have completed the source
-                // during Open, and in that case the second await returns at once.
-                await openTask.ContinueWithThreadPool(false);
+                // during Open, and in that case the second await returns at once. An open that
+                // ends without such an event (a failure caught in Open, a refused or rate-limited
+                // attempt) ends the wait with its own result; only a pending open waits on.
+                var openResult = await openTask.ContinueWithThreadPool(false);
+                if (openResult != null && openResult.State != ATConnectionState.ConnectionPending)
+                {
+                    completionSource.TrySetResult(openResult);
+                }
 
                 // The event-based result overwrites the one Open stored, so
                 // m_lastOpenConnectionResult holds the reported state rather than the synchronous
@@ -354,9 +360,9 @@ namespace CALBEREL.Atlas.Connection
                     {
                         result = m_connectorBase.Open();
 
-                        // Applied after every successful base open, because each open can produce
-                        // a new channel with default timeouts.
-                        if (OperationTimeout != null)
+                        // Applied after every base open that gave a channel, because each open can
+                        // produce a new channel with default timeouts.
+                        if (OperationTimeout != null && m_connectorBase.Connection != null)
                         {
                             ((IContextChannel)m_connectorBase.Connection).OperationTimeout = OperationTimeout.Value;
                         }

@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security;
 
-using Microsoft.Practices.Unity;
+using Unity;
 using CALBEREL.Atlas.CredentialStore;
 using CALBEREL.Atlas.Helper;
 

@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Globalization;
 using System.Reflection;
@@ -42,9 +42,10 @@ namespace CALBEREL.Atlas.Connection
         static CallContextUnityWrapper()
         {
             Type wrType = typeof(WeakReference<IUnityContainer>);
-            // Depends on the private field name "m_handle". If the runtime uses another name this
-            // returns null, and GetObjectData then fails for any live container.
-            s_fieldHandle = wrType.GetField("m_handle", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            // Depends on the private field name: "m_handle" (an IntPtr) on .NET, "handle" (a
+            // GCHandle) on Mono.
+            s_fieldHandle = wrType.GetField("m_handle", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+                ?? wrType.GetField("handle", BindingFlags.NonPublic | BindingFlags.Instance);
         }
 
         private CallContextUnityWrapper(IUnityContainer a_container)
@@ -143,7 +144,8 @@ namespace CALBEREL.Atlas.Connection
 
             // Reads the private handle field of the weak reference by reflection, so the value
             // sent is the GC handle of the live container and not a copy of the container.
-            IntPtr handle = (IntPtr)s_fieldHandle.GetValue(m_refUnity);
+            object handleValue = s_fieldHandle.GetValue(m_refUnity);
+            IntPtr handle = handleValue is GCHandle gcHandle ? GCHandle.ToIntPtr(gcHandle) : (IntPtr)handleValue;
             a_info.AddValue("handle", handle);
 
             Guid instance = unity.GetUniqueID();

@@ -830,9 +830,7 @@ namespace CALBEREL.Atlas.Connection.Connector
 
 						var connector = ATClientConnector.CreateWithCustomLogin<TContract>(
 							dlgResult.ServerAddress.ServerAddress,
-							dlgResult.LoginData,
-							isFirstLogIn: false,
-							isUserFirstLogIn: false);
+							dlgResult.LoginData);
 
                         var result = await connector.OpenAsync();
 						if (result.State == ATConnectionState.Connected)

@@ -1,0 +1,40 @@
+// Stand-in for the server that the connector's contracts belong to: a small sample contract that
+// the example and the tests use.
+using System.ServiceModel;
+using CALBEREL.Atlas.Connection;
+
+namespace CALBEREL.Atlas.StandIn
+{
+    [ServiceContract]
+    public interface IStandInSampleContract
+    {
+        [OperationContract]
+        string Echo(string a_text);
+
+        /// <summary>
+        /// The client info that the session gave with SetClientInfo.
+        /// </summary>
+        [OperationContract]
+        ATClientInfo GetClientInfo();
+
+        /// <summary>
+        /// Sends a_text back through the callback OnMessage.
+        /// </summary>
+        [OperationContract]
+        void SendMessage(string a_text);
+
+        [OperationContract]
+        void Wait(int a_milliseconds);
+    }
+
+    [ServiceContract(SessionMode = SessionMode.Required, CallbackContract = typeof(IStandInCallback))]
+    public interface IStandInContract : IATServiceBaseContract, IStandInSampleContract
+    {
+    }
+
+    public interface IStandInCallback : IATServiceBaseCallbackContract
+    {
+        [OperationContract(IsOneWay = true)]
+        void OnMessage(string a_text);
+    }
+}

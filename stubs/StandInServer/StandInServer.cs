@@ -1,0 +1,197 @@
+// Stand-in for the server that the connector's contracts belong to. It hosts the sample contract
+// with the base contract's login over net.tcp on 127.0.0.1, and the information service beside
+// it. Users and passwords are given at start; a test can set the live state and the server flags
+// and send the base callbacks.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.Threading;
+using CALBEREL.Atlas.Connection;
+using CALBEREL.Atlas.User;
+
+namespace CALBEREL.Atlas.StandIn
+{
+    public class StandInServer : IDisposable
+    {
+        private static readonly ConcurrentDictionary<ServiceHostBase, StandInServer> s_servers = new ConcurrentDictionary<ServiceHostBase, StandInServer>();
+        private readonly Dictionary<string, string> m_users;
+        private ServiceHost m_host;
+
+        internal static StandInServer Of(ServiceHostBase a_host) => s_servers[a_host];
+
+        /// <param name="a_users">User names and passwords that log in; a Windows user (DOMAIN\name) logs in integrated with any password.</param>
+        public StandInServer(int a_port, IDictionary<string, string> a_users)
+        {
+            Port = a_port;
+            m_users = new Dictionary<string, string>(a_users, StringComparer.OrdinalIgnoreCase);
+        }
+
+        public int Port { get; }
+
+        public Uri Address => new Uri($"net.tcp://127.0.0.1:{Port}/");
+
+        public ATClientVersionInfo ServerVersion { get; set; } = ATClientVersionInfo.Version_94;
+
+        public ATServerLiveInfo LiveInfo { get; set; } = new ATServerLiveInfo { LiveState = ATServerLiveState.Green };
+
+        public ATServerInfo ServerInfo { get; set; } = new ATServerInfo { ServerInfoState = ATServerInfoStateFlags.IsActive | ATServerInfoStateFlags.IsDiscoveryAllowed };
+
+        internal ConcurrentDictionary<string, StandInService> Sessions { get; } = new ConcurrentDictionary<string, StandInService>();
+
+        public int LoggedInSessions => Sessions.Values.Count(s => s.User != null);
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Start()
+        {
+            var binding = new NetTcpBinding(SecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue };
+            m_host = new ServiceHost(typeof(StandInService), Address);
+            s_servers[m_host] = this;
+            m_host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
+            m_host.AddServiceEndpoint(typeof(IStandInContract), binding, "");
+            m_host.AddServiceEndpoint(typeof(IATConnectionInformationService), binding, ATConnectionInformationServiceClientCache.InformationServiceAddress);
+            m_host.Open();
+        }
+
+        /// <summary>
+        /// Stops serving; the clients' channels stay as they are, as when the server's machine went
+        /// away.
+        /// </summary>
+        public void Stop()
+        {
+            if (m_host != null)
+            {
+                s_servers.TryRemove(m_host, out _);
+            }
+            m_host?.Abort();
+            m_host = null;
+            Sessions.Clear();
+        }
+
+        public void Dispose() => Stop();
+
+        /// <summary>
+        /// Tells every session that the server closes it and when to come back.
+        /// </summary>
+        public void CloseAllSessions(string a_reason, int a_reconnectTryInSeconds)
+        {
+            foreach (StandInService session in Sessions.Values)
+            {
+                session.Callback.ConnectionClosingByServer(a_reason, a_reconnectTryInSeconds);
+            }
+        }
+
+        /// <summary>
+        /// Takes the new server flags and tells every session.
+        /// </summary>
+        public void ChangeServerFlags(ATServerInfoStateFlags a_flags)
+        {
+            ServerInfo = new ATServerInfo { ServerInfoState = a_flags, ExternalAddress = ServerInfo.ExternalAddress };
+            foreach (StandInService session in Sessions.Values)
+            {
+                session.Callback.ServerInfoStateFlagsChanged(a_flags);
+            }
+        }
+
+        internal ATClientVersionInfo Login(StandInService a_session, ATClientLoginMode a_mode, string a_user, string a_password, ATClientVersionInfo a_minVersion, ATClientVersionInfo a_maxVersion)
+        {
+            bool known = m_users.TryGetValue(a_user ?? string.Empty, out string password);
+            bool integrated = a_mode == ATClientLoginMode.WindowsIntegrated && known && a_user.Contains("\\");
+            if (!known || (!integrated && password != a_password))
+            {
+                throw new ATClientConnectorAuthenticationFailedException($"Wrong user name or password for '{a_user}'.");
+            }
+            ATClientVersionInfo version = ServerVersion < a_maxVersion ? ServerVersion : a_maxVersion;
+            if (version < a_minVersion)
+            {
+                throw new FaultException($"The server serves client version {ServerVersion}, not {a_minVersion}.");
+            }
+            a_session.User = a_user;
+            return version;
+        }
+
+        internal ATClientUserInfo UserInfo(string a_user)
+        {
+            var id = new Guid(a_user.ToLowerInvariant().GetHashCode(), 0, 0, new byte[8]);
+            return new ATClientUserInfo(new ATGuid(id), a_user, "User " + a_user, CultureInfo.GetCultureInfo("en-US"), true);
+        }
+    }
+
+    /// <summary>
+    /// One session of a client.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+    public class StandInService : IStandInContract, IATConnectionInformationService
+    {
+        private readonly StandInServer m_server;
+        private readonly string m_sessionId;
+        private ATClientInfo m_clientInfo;
+
+        public StandInService()
+        {
+            OperationContext context = OperationContext.Current;
+            m_server = StandInServer.Of(context.Host);
+            m_sessionId = context.SessionId;
+            if (context.EndpointDispatcher.ContractName == nameof(IStandInContract))
+            {
+                Callback = context.GetCallbackChannel<IStandInCallback>();
+                m_server.Sessions[m_sessionId] = this;
+                context.Channel.Closed += (s, e) => m_server.Sessions.TryRemove(m_sessionId, out _);
+                context.Channel.Faulted += (s, e) => m_server.Sessions.TryRemove(m_sessionId, out _);
+            }
+        }
+
+        internal IStandInCallback Callback { get; }
+
+        internal string User { get; set; }
+
+        public ATClientVersionInfo Login(ATClientLoginMode a_loginMode, string a_user, string a_password, ATClientVersionInfo a_minVersion, ATClientVersionInfo a_maxVersion)
+            => m_server.Login(this, a_loginMode, a_user, a_password, a_minVersion, a_maxVersion);
+
+        public ATClientUserInfo GetCurrentUserInfo() => m_server.UserInfo(LoggedInUser());
+
+        public void SetClientInfo(ATClientInfo a_clientInfo)
+        {
+            LoggedInUser();
+            m_clientInfo = a_clientInfo;
+        }
+
+        public void Deinitialize() => User = null;
+
+        public ATServerInfo GetServerData() => m_server.ServerInfo;
+
+        public ATServerLiveInfo GetServerLiveInfo() => m_server.LiveInfo;
+
+        public string Echo(string a_text)
+        {
+            LoggedInUser();
+            return a_text;
+        }
+
+        public ATClientInfo GetClientInfo() => m_clientInfo;
+
+        public void SendMessage(string a_text)
+        {
+            LoggedInUser();
+            Callback.OnMessage(a_text);
+        }
+
+        public void Wait(int a_milliseconds) => Thread.Sleep(a_milliseconds);
+
+        private string LoggedInUser() => User ?? throw new FaultException("The session is not logged in.");
+
+    }
+}
