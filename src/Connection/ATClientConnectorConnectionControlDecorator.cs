@@ -177,8 +177,17 @@ namespace CALBEREL.Atlas.Connection
                 finally
                 {
                     // This runs in finally so that a reconnect is scheduled even if closing the
-                    // connector throws. Unlike Close, m_isStarted stays true here.
-                    StartReconnectTimerIfRequired();
+                    // connector throws. Unlike Close, m_isStarted stays true here. The server's
+                    // delay replaces the timer that the Disconnected event may have started.
+                    if (a_reconnectTimeInSeconds > 0)
+                    {
+                        StopReconnectTimer();
+                        StartReconnectTimerIfRequired(TimeSpan.FromSeconds(a_reconnectTimeInSeconds));
+                    }
+                    else
+                    {
+                        StartReconnectTimerIfRequired();
+                    }
                 }
             }
         }
@@ -541,9 +550,8 @@ namespace CALBEREL.Atlas.Connection
                 return true;
             }
 
-            // This uses equality, not HasFlag, so it only takes effect when
-            // OnlyIfNoAuthenticationErrorOccured is the only option set.
-            if (m_lastException is ATClientConnectorAuthenticationFailedException && ReconnectOption == ReconnectOptions.OnlyIfNoAuthenticationErrorOccured)
+            // After a refused login no reconnect is tried when the options say so.
+            if (m_lastException is ATClientConnectorAuthenticationFailedException && ReconnectOption.HasFlag(ReconnectOptions.OnlyIfNoAuthenticationErrorOccured))
             {
                 return false;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Dispatcher;
 using CALBEREL.Atlas.Connection.WcfExtensions;
@@ -39,6 +40,28 @@ namespace CALBEREL.Atlas.Connection
         public IAsyncResult InvokeBegin(object a_instance, object[] a_inputs, AsyncCallback a_callback, object a_state) => m_inner.InvokeBegin(a_instance, a_inputs, a_callback, a_state);
 
         public object InvokeEnd(object a_instance, out object[] a_outputs, IAsyncResult a_result) => m_inner.InvokeEnd(a_instance, out a_outputs, a_result);
+
+        /// <summary>
+        /// Runs a one-way callback for a dispatcher that ATWcfImplementContractGenerator made: off
+        /// the channel's receive thread, in order for an operation with a sync context name. Where
+        /// the platform installs no invoker on the client's callbacks (Mono), this is the path.
+        /// </summary>
+        public static void InvokeOneWay(IATDynamicInstanceInvoker a_dispatcher, Type a_contractType, MethodInfo a_method, object[] a_arguments)
+        {
+            object handler = a_dispatcher.GetInstance(a_contractType);
+            if (handler == null)
+            {
+                return;
+            }
+            Action call = () => a_method.Invoke(handler, a_arguments);
+            string syncContextName = a_method.GetCustomAttribute<ATDynamicCallbackInvokerOperationBehavior>()?.SyncContextName;
+            if (OperationContext.Current == null)
+            {
+                call();
+                return;
+            }
+            Run(call, syncContextName);
+        }
 
         /// <summary>
         /// Runs the callback that the current operation context received, ordered by its number

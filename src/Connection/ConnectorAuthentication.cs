@@ -36,6 +36,8 @@ namespace CALBEREL.Atlas.Connection
         private Timer m_keepAliveTimer;
         private ATClientInfo m_clientInfo;
         private bool m_isOnline = true;
+        private int m_keepAliveRunning;
+        private DateTime m_lastKeepAliveAnswer;
 
         public ConnectorAuthentication(ATClientConnectorWithCustomLoginParam a_param, object a_callbackObject, Func<object> a_callContextSetter, Action<object> a_callContextClearer, ATConnectionInformationServiceClientCache a_serverInfoCache)
             : this(new ATServerAddressData(a_param.CreateServerUri()), a_param.CreateLoginData(), a_callbackObject, a_callContextSetter, a_callContextClearer, a_serverInfoCache, a_param.MinVersion, a_param.MaxVersion)
@@ -119,6 +121,7 @@ namespace CALBEREL.Atlas.Connection
                     }
                     channel.Faulted += OnChannelFaulted;
                     TimeSpan keepAlive = ATClientConnectionConfiguration.GetKeepAliveTimeIntervall();
+                    m_lastKeepAliveAnswer = DateTime.UtcNow;
                     m_keepAliveTimer = new Timer(OnKeepAlive, channel, keepAlive, keepAlive);
                     SetState(ATConnectionState.Connected, null);
                     return new OpenConnectionResult(ATConnectionState.Connected, null, false);
@@ -177,8 +180,12 @@ namespace CALBEREL.Atlas.Connection
             a_loginData = m_loginData.Clone();
         }
 
+        /// <summary>
+        /// Closes without reporting: a disposed connector has no listeners left.
+        /// </summary>
         public void Dispose()
         {
+            ConnectionStateChanged = null;
             Close(string.Empty, false);
         }
 
@@ -224,21 +231,39 @@ namespace CALBEREL.Atlas.Connection
         }
 
         /// <summary>
-        /// A channel whose server went away may stay open without failing; a call that does not
-        /// come back tells.
+        /// A channel whose server went away may stay open without failing (so on Mono). The
+        /// connection counts as lost when a keep-alive call fails, or when none was answered for
+        /// three keep-alive intervals: a call of the session may keep the server busy meanwhile.
         /// </summary>
         private void OnKeepAlive(object a_channel)
         {
+            if (Interlocked.Exchange(ref m_keepAliveRunning, 1) == 1)
+            {
+                return;
+            }
+            TimeSpan window = TimeSpan.FromTicks(3 * ATClientConnectionConfiguration.GetKeepAliveTimeIntervall().Ticks);
             try
             {
-                if (((IClientChannel)a_channel).State == CommunicationState.Opened)
+                var call = System.Threading.Tasks.Task.Run(() => ((TContract)a_channel).GetCurrentUserInfo());
+                if (call.Wait(window))
                 {
-                    ((TContract)a_channel).GetCurrentUserInfo();
+                    m_lastKeepAliveAnswer = DateTime.UtcNow;
+                }
+                else
+                {
+                    ConnectionBroken(a_channel, "The server does not answer the keep-alive call.");
                 }
             }
             catch (Exception ex)
             {
-                ConnectionBroken(a_channel, ex.Message);
+                if (!(ex.GetBaseException() is TimeoutException) || DateTime.UtcNow - m_lastKeepAliveAnswer > window)
+                {
+                    ConnectionBroken(a_channel, ex.GetBaseException().Message);
+                }
+            }
+            finally
+            {
+                m_keepAliveRunning = 0;
             }
         }
 

@@ -2,6 +2,7 @@
 // the example and the tests use.
 using System.ServiceModel;
 using CALBEREL.Atlas.Connection;
+using CALBEREL.Atlas.Helper;
 
 namespace CALBEREL.Atlas.StandIn
 {
@@ -25,6 +26,13 @@ namespace CALBEREL.Atlas.StandIn
 
         [OperationContract]
         void Wait(int a_milliseconds);
+
+        /// <summary>
+        /// Waits like Wait; a time-out of this call does not restart the connection.
+        /// </summary>
+        [OperationContract]
+        [ATClientConnectionErrorHandlerConfig(SuppressConnectionResetOnError = true)]
+        void WaitQuietly(int a_milliseconds);
     }
 
     [ServiceContract(SessionMode = SessionMode.Required, CallbackContract = typeof(IStandInCallback))]

@@ -22,6 +22,7 @@ namespace CALBEREL.Atlas.StandIn
         private static readonly ConcurrentDictionary<ServiceHostBase, StandInServer> s_servers = new ConcurrentDictionary<ServiceHostBase, StandInServer>();
         private readonly Dictionary<string, string> m_users;
         private ServiceHost m_host;
+        private int m_loginAttempts;
 
         internal static StandInServer Of(ServiceHostBase a_host) => s_servers[a_host];
 
@@ -45,6 +46,8 @@ namespace CALBEREL.Atlas.StandIn
         internal ConcurrentDictionary<string, StandInService> Sessions { get; } = new ConcurrentDictionary<string, StandInService>();
 
         public int LoggedInSessions => Sessions.Values.Count(s => s.User != null);
+
+        public int LoginAttempts => m_loginAttempts;
 
         public static int FreePort()
         {
@@ -108,6 +111,7 @@ namespace CALBEREL.Atlas.StandIn
 
         internal ATClientVersionInfo Login(StandInService a_session, ATClientLoginMode a_mode, string a_user, string a_password, ATClientVersionInfo a_minVersion, ATClientVersionInfo a_maxVersion)
         {
+            Interlocked.Increment(ref m_loginAttempts);
             bool known = m_users.TryGetValue(a_user ?? string.Empty, out string password);
             bool integrated = a_mode == ATClientLoginMode.WindowsIntegrated && known && a_user.Contains("\\");
             if (!known || (!integrated && password != a_password))
@@ -190,6 +194,8 @@ namespace CALBEREL.Atlas.StandIn
         }
 
         public void Wait(int a_milliseconds) => Thread.Sleep(a_milliseconds);
+
+        public void WaitQuietly(int a_milliseconds) => Thread.Sleep(a_milliseconds);
 
         private string LoggedInUser() => User ?? throw new FaultException("The session is not logged in.");
 
