@@ -43,7 +43,7 @@ namespace CALBEREL.Atlas.Connection
         public object AfterReceiveRequest(ref Message a_request, IClientChannel a_channel, InstanceContext a_instanceContext)
         {
             string previous = ATConnectionContext.Tag;
-            ATConnectionContext.Tag = a_channel.SessionId;
+            ATConnectionContext.Tag = OperationContext.Current?.SessionId ?? a_channel?.SessionId;
             return previous;
         }
 

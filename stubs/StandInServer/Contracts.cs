@@ -28,6 +28,19 @@ namespace CALBEREL.Atlas.StandIn
         void Wait(int a_milliseconds);
 
         /// <summary>
+        /// Sends OnOrdered(0) to OnOrdered(a_count - 1), numbered in that order; a_reversed sends
+        /// them last first.
+        /// </summary>
+        [OperationContract]
+        void SendOrdered(int a_count, bool a_reversed);
+
+        /// <summary>
+        /// The connection tag of this call.
+        /// </summary>
+        [OperationContract]
+        string GetConnectionTag();
+
+        /// <summary>
         /// Waits like Wait; a time-out of this call does not restart the connection.
         /// </summary>
         [OperationContract]
@@ -44,5 +57,9 @@ namespace CALBEREL.Atlas.StandIn
     {
         [OperationContract(IsOneWay = true)]
         void OnMessage(string a_text);
+
+        [OperationContract(IsOneWay = true, Name = "OnOrdered")]
+        [ATDynamicCallbackInvokerOperationBehavior(SyncContextName = "orders")]
+        void OnOrdered(int a_number);
     }
 }

@@ -10,7 +10,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using CALBEREL.Atlas.Connection.WcfExtensions;
 using System.Threading;
 using CALBEREL.Atlas.Connection;
 using CALBEREL.Atlas.User;
@@ -64,6 +67,9 @@ namespace CALBEREL.Atlas.StandIn
             m_host = new ServiceHost(typeof(StandInService), Address);
             s_servers[m_host] = this;
             m_host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
+            // Added in code: Mono applies no service behaviors given as attributes.
+            m_host.Description.Behaviors.Add(new ATSendOrderNumberServiceBehaviorAttribute());
+            m_host.Description.Behaviors.Add(new ATConnectionContextServiceBehavior());
             m_host.AddServiceEndpoint(typeof(IStandInContract), binding, "");
             m_host.AddServiceEndpoint(typeof(IATConnectionInformationService), binding, ATConnectionInformationServiceClientCache.InformationServiceAddress);
             m_host.Open();
@@ -93,7 +99,7 @@ namespace CALBEREL.Atlas.StandIn
         {
             foreach (StandInService session in Sessions.Values)
             {
-                session.Callback.ConnectionClosingByServer(a_reason, a_reconnectTryInSeconds);
+                session.Send(c => c.ConnectionClosingByServer(a_reason, a_reconnectTryInSeconds), nameof(IStandInCallback.ConnectionClosingByServer));
             }
         }
 
@@ -105,7 +111,7 @@ namespace CALBEREL.Atlas.StandIn
             ServerInfo = new ATServerInfo { ServerInfoState = a_flags, ExternalAddress = ServerInfo.ExternalAddress };
             foreach (StandInService session in Sessions.Values)
             {
-                session.Callback.ServerInfoStateFlagsChanged(a_flags);
+                session.Send(c => c.ServerInfoStateFlagsChanged(a_flags), nameof(IStandInCallback.ServerInfoStateFlagsChanged));
             }
         }
 
@@ -140,6 +146,11 @@ namespace CALBEREL.Atlas.StandIn
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class StandInService : IStandInContract, IATConnectionInformationService
     {
+        private static readonly IClientMessageInspector[] s_callbackInspectors = { new ATSendOrderNumberMessageInspector(), new ATConnectionContextMessageInspector() };
+
+        private static readonly Dictionary<string, string> s_callbackActions = ContractDescription.GetContract(typeof(IStandInContract)).Operations
+            .Where(o => o.Messages[0].Direction == MessageDirection.Output).ToDictionary(o => o.SyncMethod.Name, o => o.Messages[0].Action);
+
         private readonly StandInServer m_server;
         private readonly string m_sessionId;
         private ATClientInfo m_clientInfo;
@@ -190,7 +201,58 @@ namespace CALBEREL.Atlas.StandIn
         public void SendMessage(string a_text)
         {
             LoggedInUser();
-            Callback.OnMessage(a_text);
+            Send(c => c.OnMessage(a_text), nameof(IStandInCallback.OnMessage));
+        }
+
+        public void SendOrdered(int a_count, bool a_reversed)
+        {
+            var stamped = Enumerable.Range(0, a_count).Select(i => (Number: i, Headers: Stamp(nameof(IStandInCallback.OnOrdered)))).ToList();
+            if (a_reversed)
+            {
+                stamped.Reverse();
+            }
+            foreach (var callback in stamped)
+            {
+                Send(c => c.OnOrdered(callback.Number), callback.Headers);
+            }
+        }
+
+        public string GetConnectionTag() => ATConnectionContext.Tag;
+
+        /// <summary>
+        /// Sends a callback with the headers that the callback inspectors of the host give it. Mono
+        /// does not run inspectors on callbacks, so they run here on a message of the callback's
+        /// action, and their headers go out with the callback.
+        /// </summary>
+        internal void Send(Action<IStandInCallback> a_callback, string a_operation)
+        {
+            Send(a_callback, Stamp(a_operation));
+        }
+
+        private MessageHeaders Stamp(string a_operation)
+        {
+            string action = s_callbackActions[a_operation];
+            Message message = Message.CreateMessage(MessageVersion.Soap12WSAddressing10, action);
+            foreach (IClientMessageInspector inspector in s_callbackInspectors)
+            {
+                inspector.BeforeSendRequest(ref message, (IClientChannel)Callback);
+            }
+            return message.Headers;
+        }
+
+        private void Send(Action<IStandInCallback> a_callback, MessageHeaders a_headers)
+        {
+            using (new OperationContextScope((IContextChannel)Callback))
+            {
+                for (int i = 0; i < a_headers.Count; i++)
+                {
+                    if (a_headers[i].Namespace != "http://www.w3.org/2005/08/addressing")
+                    {
+                        OperationContext.Current.OutgoingMessageHeaders.CopyHeaderFrom(a_headers, i);
+                    }
+                }
+                a_callback(Callback);
+            }
         }
 
         public void Wait(int a_milliseconds) => Thread.Sleep(a_milliseconds);

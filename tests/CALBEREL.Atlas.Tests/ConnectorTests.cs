@@ -23,6 +23,7 @@ namespace CALBEREL.Atlas.Tests
             public void OnMessage(string a_text) => Received.TrySetResult(a_text);
             public void ConnectionClosingByServer(string a_disconnectReason, int a_reconnectTryInSeconds) { }
             public void ServerInfoStateFlagsChanged(ATServerInfoStateFlags a_serverInfoStateFlags) { }
+            public void OnOrdered(int a_number) { }
         }
 
         internal static StandInServer StartServer()

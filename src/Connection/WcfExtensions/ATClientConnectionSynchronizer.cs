@@ -47,7 +47,18 @@ namespace CALBEREL.Atlas.Connection.WcfExtensions
             var workItem = a_state as WorkItem;
             if (workItem != null)
             {
-                workItem.CallBack();
+                // The queued item runs with this context as current, so a Send from inside it
+                // runs inline instead of waiting for its own queue.
+                SynchronizationContext previous = Current;
+                SetSynchronizationContext(this);
+                try
+                {
+                    workItem.CallBack();
+                }
+                finally
+                {
+                    SetSynchronizationContext(previous);
+                }
             }
         }
 
