@@ -84,8 +84,15 @@ namespace CALBEREL.Atlas.StandIn
             if (m_host != null)
             {
                 s_servers.TryRemove(m_host, out _);
+                // The listeners are closed first: aborting Mono's host while a TCP accept is
+                // pending lets the accept callback listen again on the stopped listener, and its
+                // exception ends the process.
+                foreach (ChannelDispatcherBase dispatcher in m_host.ChannelDispatchers)
+                {
+                    ((ChannelDispatcher)dispatcher).Listener.Close(TimeSpan.FromSeconds(1));
+                }
+                m_host.Abort();
             }
-            m_host?.Abort();
             m_host = null;
             Sessions.Clear();
         }

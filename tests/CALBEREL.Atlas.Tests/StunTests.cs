@@ -19,7 +19,7 @@ namespace CALBEREL.Atlas.Tests
 
         public StunServerFixture()
         {
-            m_server = Process.Start(new ProcessStartInfo("stund", $"-h 127.0.0.1 -a 127.0.0.2 -p {Port} -o {Port + 1}") { UseShellExecute = false, RedirectStandardOutput = true });
+            m_server = Process.Start(new ProcessStartInfo("stund", $"-h 127.0.0.1 -a 127.0.0.2 -p {Port} -o {Port + 1}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             Thread.Sleep(500);
         }
 
