@@ -64,9 +64,19 @@ namespace CALBEREL.Atlas.Connection
         /// </summary>
         public static bool RemoveCurrentUserValue(string a_subKey, string a_name, RegistryView a_view)
         {
+            return RemoveValue(RegistryHive.CurrentUser, a_subKey, a_name, a_view);
+        }
+
+        public static bool RemoveLocalMachineValue(string a_subKey, string a_name, RegistryView a_view)
+        {
+            return RemoveValue(RegistryHive.LocalMachine, a_subKey, a_name, a_view);
+        }
+
+        private static bool RemoveValue(RegistryHive a_hive, string a_subKey, string a_name, RegistryView a_view)
+        {
             try
             {
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, a_view))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(a_hive, a_view))
                 using (RegistryKey key = baseKey.OpenSubKey(a_subKey, true))
                 {
                     key?.DeleteValue(a_name, false);
@@ -122,7 +132,15 @@ namespace CALBEREL.Atlas.Connection
                 using (RegistryKey baseKey = RegistryKey.OpenBaseKey(a_hive, a_view))
                 using (RegistryKey key = baseKey.CreateSubKey(a_subKey))
                 {
-                    key.SetValue(a_name, a_value is Enum || a_value is bool ? a_value.ToString() : (object)a_value ?? string.Empty, a_kind);
+                    object value = a_value is Enum || a_value is bool ? a_value.ToString() : (object)a_value ?? string.Empty;
+                    if (a_kind == RegistryValueKind.Unknown)
+                    {
+                        key.SetValue(a_name, value);
+                    }
+                    else
+                    {
+                        key.SetValue(a_name, value, a_kind);
+                    }
                 }
                 return true;
             }

@@ -164,14 +164,14 @@ namespace CALBEREL.Atlas.Connection.Discovery
         {
             object guid = First(a_result, "objectGUID") ?? First(a_result, "entryUUID");
             Guid objectGuid = guid is byte[] bytes ? new Guid(bytes) : Guid.Parse(guid.ToString());
-            string[] bindings = a_result.Properties["serviceBindingInformation"].Cast<object>().Select(b => b.ToString()).ToArray();
+            string[] bindings = a_result.Properties["serviceBindingInformation"]?.Cast<object>().Select(b => b.ToString()).ToArray();
             return new ATServiceConnectionPoint(objectGuid, a_result.Path, bindings);
         }
 
         private static object First(SearchResult a_result, string a_property)
         {
             ResultPropertyValueCollection values = a_result.Properties[a_property];
-            return values.Count > 0 ? values[0] : null;
+            return values?.Count > 0 ? values[0] : null;
         }
 
         private static SearchResult FindOne(DirectoryEntry a_base, string a_filter)

@@ -319,7 +319,7 @@ namespace CALBEREL.Atlas.Connection.Discovery
         {
             var registryPath = GetRegistryPath();
             // The path is built from the instance name, the same as in SaveInRegistry.
-            return ATRegistryHelper.RemoveCurrentUserValue(registryPath, RegistryValue, ATClientConnectionDefines.RegistryView);
+            return ATRegistryHelper.RemoveLocalMachineValue(registryPath, RegistryValue, ATClientConnectionDefines.RegistryView);
         }
 
         private bool AddRight(ATServiceConnectionPoint a_serviceConnectionPoint, IdentityReference a_identity)
