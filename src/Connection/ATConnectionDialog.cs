@@ -25,11 +25,14 @@ namespace CALBEREL.Atlas.Connection
         ButtonCancelText = 128
     }
 
+    /// <summary>
+    /// None: the user canceled; Failed: the dialog could not be shown or answered.
+    /// </summary>
     public enum ATConnectionDialogResultButton
     {
         None,
         Connect,
-        Cancel
+        Failed
     }
 
     /// <summary>

@@ -53,7 +53,8 @@ namespace CALBEREL.Atlas.Connection
         public ConnectorAuthentication(ATServerAddressData a_serverData, ATClientLoginData a_loginData, object a_callbackObject, Func<object> a_callContextSetter, Action<object> a_callContextClearer, ATConnectionInformationServiceClientCache a_serverInfoCache, ATClientVersionInfo a_minVersion, ATClientVersionInfo a_maxVersion)
         {
             m_serverData = a_serverData ?? throw new ArgumentNullException(nameof(a_serverData));
-            m_loginData = a_loginData ?? throw new ArgumentNullException(nameof(a_loginData));
+            // An own copy: the caller may dispose its login (and the password in it) after the open.
+            m_loginData = (a_loginData ?? throw new ArgumentNullException(nameof(a_loginData))).Clone();
             m_callbackObject = a_callbackObject;
             m_callContextSetter = a_callContextSetter;
             m_callContextClearer = a_callContextClearer;

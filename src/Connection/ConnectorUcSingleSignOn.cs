@@ -545,7 +545,7 @@ namespace CALBEREL.Atlas.Connection
                     {
                         // The out values are not used afterwards. Only the save below depends on
                         // the stored timestamp still matching the token.
-                        ATClientConnectorUcSsoConfigManager.Instance.LoadLastLoginData(out atclientLoginData, out atserverAddressData, true);
+                        text = ATClientConnectorUcSsoConfigManager.Instance.LoadLastLoginData(out atclientLoginData, out atserverAddressData, true);
                         // The UC user name comes from the server's logged-in user info, so the
                         // saved login holds the name the server reports.
                         this.ClientLoginData.UcUsername = this.m_clientConnector.LoggedInUserInfo.UcUsername;

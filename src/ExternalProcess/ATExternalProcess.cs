@@ -1,4 +1,8 @@
 using System;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using CALBEREL.Atlas.ExternalProcess.Shared;
@@ -42,7 +46,8 @@ namespace CALBEREL.Atlas.ExternalProcess.Shared
             {
                 return new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue };
             }
-            return new NetTcpBinding(SecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue };
+            // Mono's channel does not notice a peer that ended: a call waits for its time-out.
+            return new NetTcpBinding(SecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue, SendTimeout = TimeSpan.FromSeconds(20) };
         }
     }
 }
@@ -79,7 +84,7 @@ namespace CALBEREL.Atlas.ExternalProcess.Server
                     m_factory = new DuplexChannelFactory<T>(new InstanceContext(m_callbackInstance), ATExternalProcessHelper.CreateBinding(), new EndpointAddress(address));
                     T connection = m_factory.CreateChannel();
                     ((ICommunicationObject)connection).Open();
-                    Connection = connection;
+                    Connection = (T)new SerializedCalls(connection).GetTransparentProxy();
                     return;
                 }
                 catch (Exception ex)
@@ -119,5 +124,49 @@ namespace CALBEREL.Atlas.ExternalProcess.Server
         }
 
         public void Dispose() => Stop();
+
+        /// <summary>
+        /// The calls of the contract go over the channel one at a time: Mono's duplex channel
+        /// mixes up the replies of calls that overlap its first call.
+        /// </summary>
+        private sealed class SerializedCalls : RealProxy, IRemotingTypeInfo
+        {
+            private readonly T m_channel;
+
+            public SerializedCalls(T a_channel)
+                : base(typeof(T))
+            {
+                m_channel = a_channel;
+            }
+
+            public string TypeName { get; set; }
+
+            public bool CanCastTo(Type a_type, object a_proxy) => a_type.IsInstanceOfType(m_channel);
+
+            public override IMessage Invoke(IMessage a_message)
+            {
+                var call = (IMethodCallMessage)a_message;
+                try
+                {
+                    object result;
+                    if (call.MethodBase.DeclaringType.IsAssignableFrom(typeof(T)) && call.MethodBase.DeclaringType.IsDefined(typeof(ServiceContractAttribute), false))
+                    {
+                        lock (this)
+                        {
+                            result = call.MethodBase.Invoke(m_channel, call.Args);
+                        }
+                    }
+                    else
+                    {
+                        result = call.MethodBase.Invoke(m_channel, call.Args);
+                    }
+                    return new ReturnMessage(result, call.Args, call.ArgCount, call.LogicalCallContext, call);
+                }
+                catch (TargetInvocationException ex)
+                {
+                    return new ReturnMessage(ex.InnerException, call);
+                }
+            }
+        }
     }
 }

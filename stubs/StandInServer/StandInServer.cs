@@ -63,7 +63,7 @@ namespace CALBEREL.Atlas.StandIn
 
         public void Start()
         {
-            var binding = new NetTcpBinding(SecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue };
+            Binding binding = ShortAcceptBindingElement.Wrap(new NetTcpBinding(SecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue });
             m_host = new ServiceHost(typeof(StandInService), Address);
             s_servers[m_host] = this;
             m_host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;

@@ -42,8 +42,9 @@ namespace CALBEREL.Atlas.Connection.Discovery
 
         public ATServiceConnectionPoint CreateConnectionPoint(string[] a_keywords, string a_computerName, string a_scpName, string a_dnsName, string[] a_bindings)
         {
-            using (DirectoryEntry baseEntry = OpenBase())
-            using (DirectoryEntry parent = FindOne(baseEntry, $"(&(objectClass=computer)(cn={Escape(a_computerName)}))")?.GetDirectoryEntry() ?? OpenBase())
+            DirectoryEntry baseEntry = OpenBase();
+            DirectoryEntry parent = FindOne(baseEntry, $"(&(objectClass=computer)(cn={Escape(a_computerName)}))")?.GetDirectoryEntry() ?? OpenBase();
+            using (new Release(baseEntry, parent))
             {
                 string rdn = "CN=" + a_scpName.Replace(",", "\\,");
                 DirectoryEntry entry;
@@ -59,7 +60,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
                 {
                     entry = null;
                 }
-                using (entry = entry ?? parent.Children.Add(rdn, ObjectClass))
+                entry = entry ?? parent.Children.Add(rdn, ObjectClass);
+                using (new Release(entry))
                 {
                     Set(entry, "objectClass", ObjectClass);
                     Set(entry, "keywords", a_keywords);
@@ -74,7 +76,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
 
         public bool UpdateConnectionPoint(ATServiceConnectionPoint a_connectionPoint)
         {
-            using (DirectoryEntry entry = Open(a_connectionPoint.Path))
+            DirectoryEntry entry = Open(a_connectionPoint.Path);
+            using (new Release(entry))
             {
                 Set(entry, "serviceBindingInformation", a_connectionPoint.SvcBindings);
                 entry.CommitChanges();
@@ -84,19 +87,24 @@ namespace CALBEREL.Atlas.Connection.Discovery
 
         public bool Remove(ATServiceConnectionPoint a_connectionPoint)
         {
-            using (DirectoryEntry entry = Open(a_connectionPoint.Path))
-            using (DirectoryEntry parent = entry.Parent)
+            DirectoryEntry entry = Open(a_connectionPoint.Path);
+            using (new Release(entry))
             {
-                parent.Children.Remove(entry);
-                parent.CommitChanges();
-                return true;
+                DirectoryEntry parent = entry.Parent;
+                using (new Release(parent))
+                {
+                    parent.Children.Remove(entry);
+                    parent.CommitChanges();
+                    return true;
+                }
             }
         }
 
         public List<ATServiceConnectionPoint> FindConnectionPoints(string a_keyword)
         {
-            using (DirectoryEntry baseEntry = OpenBase())
-            using (var searcher = new DirectorySearcher(baseEntry, $"(&(objectClass={ObjectClass})(keywords={Escape(a_keyword)}))", s_loadedProperties, SearchScope.Subtree))
+            DirectoryEntry baseEntry = OpenBase();
+            var searcher = new DirectorySearcher(baseEntry, $"(&(objectClass={ObjectClass})(keywords={Escape(a_keyword)}))", s_loadedProperties, SearchScope.Subtree);
+            using (new Release(baseEntry, searcher))
             using (SearchResultCollection results = searcher.FindAll())
             {
                 return results.Cast<SearchResult>().Select(ToConnectionPoint).ToList();
@@ -110,7 +118,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
         public ATServiceConnectionPoint GetConnectionPoint(Guid a_objectGuid)
         {
             string octets = string.Concat(a_objectGuid.ToByteArray().Select(b => "\\" + b.ToString("x2")));
-            using (DirectoryEntry baseEntry = OpenBase())
+            DirectoryEntry baseEntry = OpenBase();
+            using (new Release(baseEntry))
             {
                 SearchResult result = FindOne(baseEntry, $"(&(objectClass={ObjectClass})(|(entryUUID={a_objectGuid})(objectGUID={octets})))");
                 return result == null ? null : ToConnectionPoint(result);
@@ -132,7 +141,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
         /// </summary>
         public string GetRightsInfo(ATServiceConnectionPoint a_connectionPoint)
         {
-            using (DirectoryEntry entry = Open(a_connectionPoint.Path))
+            DirectoryEntry entry = Open(a_connectionPoint.Path);
+            using (new Release(entry))
             {
                 return entry.ObjectSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access);
             }
@@ -143,7 +153,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
         /// </summary>
         private bool ChangeRight(ATServiceConnectionPoint a_connectionPoint, IdentityReference a_identity, bool a_add)
         {
-            using (DirectoryEntry entry = Open(a_connectionPoint.Path))
+            DirectoryEntry entry = Open(a_connectionPoint.Path);
+            using (new Release(entry))
             {
                 var rule = new ActiveDirectoryAccessRule(a_identity, ActiveDirectoryRights.GenericRead, AccessControlType.Allow);
                 ActiveDirectorySecurity security = entry.ObjectSecurity;
@@ -176,7 +187,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
 
         private static SearchResult FindOne(DirectoryEntry a_base, string a_filter)
         {
-            using (var searcher = new DirectorySearcher(a_base, a_filter, s_loadedProperties, SearchScope.Subtree))
+            var searcher = new DirectorySearcher(a_base, a_filter, s_loadedProperties, SearchScope.Subtree);
+            using (new Release(searcher))
             {
                 return searcher.FindOne();
             }
@@ -197,7 +209,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
             string path = ConfigurationManager.AppSettings["ATDirectoryPath"];
             if (string.IsNullOrEmpty(path))
             {
-                using (DirectoryEntry rootDse = Open("LDAP://RootDSE"))
+                DirectoryEntry rootDse = Open("LDAP://RootDSE");
+                using (new Release(rootDse))
                 {
                     path = "LDAP://" + rootDse.Properties["defaultNamingContext"].Value;
                 }
@@ -211,6 +224,41 @@ namespace CALBEREL.Atlas.Connection.Discovery
             return string.IsNullOrEmpty(user)
                 ? new DirectoryEntry(a_path)
                 : new DirectoryEntry(a_path, user, ConfigurationManager.AppSettings["ATDirectoryPassword"], AuthenticationTypes.None);
+        }
+
+        /// <summary>
+        /// Ends the use of directory objects. Mono's LDAP client ends the process when a connection
+        /// is closed just as its reader thread starts the next read, so there the objects stay open,
+        /// and held, until the process ends.
+        /// </summary>
+        private sealed class Release : IDisposable
+        {
+            private static readonly bool s_keepOpen = Type.GetType("Mono.Runtime") != null;
+            private static readonly List<IDisposable> s_kept = new List<IDisposable>();
+            private readonly IDisposable[] m_components;
+
+            public Release(params IDisposable[] a_components)
+            {
+                m_components = a_components;
+            }
+
+            public void Dispose()
+            {
+                foreach (IDisposable component in m_components.Reverse())
+                {
+                    if (!s_keepOpen)
+                    {
+                        component?.Dispose();
+                    }
+                    else if (component != null)
+                    {
+                        lock (s_kept)
+                        {
+                            s_kept.Add(component);
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>

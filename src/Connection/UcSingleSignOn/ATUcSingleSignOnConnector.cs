@@ -438,9 +438,12 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
                 }
                 success = false;
             }
-            // Setting the state here also raises the change event for each failed attempt that
-            // follows a success.
-            State = (success ? ATConnectionState.Connected : ATConnectionState.NotConnected);
+            // A failed attempt that follows a success is told here; Connected is told by the
+            // caller once the wrapper holds the new connection.
+            if (!success)
+            {
+                State = ATConnectionState.NotConnected;
+            }
             return success;
         }
 
@@ -464,12 +467,12 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
 
             m_connectionWrapper.Deinitialize();
 
-            m_ucSingleSignOnConnection = null;
             if (m_ucSingleSignOnConnection != null)
             {
                 m_ucSingleSignOnConnection.Stop();
                 m_ucSingleSignOnConnection.Dispose();
             }
+            m_ucSingleSignOnConnection = null;
             m_connectionWrapper.Connection = null;
         }
         #endregion connect/disconnect

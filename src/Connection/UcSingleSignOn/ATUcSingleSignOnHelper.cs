@@ -14,9 +14,25 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
         public static string CreateUcSingleSignOnAddressName()
         {
             WindowsIdentity identity = WindowsIdentity.GetCurrent();
-            string addressName = "C4BUCSingleSignOn" + $"{identity.Name.Replace("\\", "_").Replace("#", "_")}_{identity.User}";
+            string addressName = "C4BUCSingleSignOn" + $"{identity.Name.Replace("\\", "_").Replace("#", "_")}_{UserSid(identity)}";
             ATExternalProcessHelper.CreateAddress(addressName);
             return addressName; 
+        }
+
+        /// <summary>
+        /// The user's SID; where the runtime gives none (Mono), the one the account has in the
+        /// security libraries.
+        /// </summary>
+        private static string UserSid(WindowsIdentity a_identity)
+        {
+            try
+            {
+                return a_identity.User.ToString();
+            }
+            catch (NotImplementedException)
+            {
+                return Runtime.InteropServices.ATSID.CreateFromName(a_identity.Name)?.ToString();
+            }
         }
 
         public static string CredentialStoreKey => "CALBEREL UCSingleSignOn";

@@ -1,0 +1,332 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading.Tasks;
+using CALBEREL.Atlas.Connection;
+using CALBEREL.Atlas.Connection.UcSingleSignOn;
+using CALBEREL.Atlas.CredentialStore;
+using CALBEREL.Atlas.StandIn;
+using Microsoft.Win32;
+using Unity;
+using Xunit;
+using static CALBEREL.Atlas.Tests.ConnectorTests;
+
+namespace CALBEREL.Atlas.Tests
+{
+    /// <summary>
+    /// The caller's dialog, answering from a script.
+    /// </summary>
+    internal class ScriptedDialog : IATConnectionDialogHandler
+    {
+        private readonly Queue<Func<ATConnectionDialogInit, ATConnectionDialogResult>> m_answers;
+
+        public ScriptedDialog(params Func<ATConnectionDialogInit, ATConnectionDialogResult>[] a_answers)
+        {
+            m_answers = new Queue<Func<ATConnectionDialogInit, ATConnectionDialogResult>>(a_answers);
+        }
+
+        public List<(string ErrorMessage, ATConnectionDialogUiOptions Options)> Shown { get; } = new List<(string, ATConnectionDialogUiOptions)>();
+
+        public ATConnectionDialogResult Show(ATConnectionDialogInit a_init)
+        {
+            Shown.Add((a_init.ErrorMessage, a_init.UiOptions));
+            return m_answers.Count > 0 ? m_answers.Dequeue()(a_init) : new ATConnectionDialogResult { Button = ATConnectionDialogResultButton.Failed };
+        }
+
+        public static Func<ATConnectionDialogInit, ATConnectionDialogResult> Connect(string a_user, string a_password, string a_server = null)
+        {
+            return a_init => new ATConnectionDialogResult
+            {
+                Button = ATConnectionDialogResultButton.Connect,
+                LoginData = new ATClientLoginData(ATClientLoginMode.Atlas, a_user) { Password = a_password.CreateSecureStringFromString(), AutoAuthentication = a_init.LoginData.AutoAuthentication },
+                ServerAddress = a_server == null ? a_init.ServerAddress : new ATServerAddressData(a_server),
+                UserHasPasswordChanged = true
+            };
+        }
+
+        public static ATConnectionDialogResult Cancel(ATConnectionDialogInit a_init) => new ATConnectionDialogResult { Button = ATConnectionDialogResultButton.None };
+    }
+
+    [Collection("Registry")]
+    public class SingleSignOnTests : IDisposable
+    {
+        private const string SsoKey = @"Software\CALBEREL\UCSingleSignOn";
+
+        public SingleSignOnTests()
+        {
+            StopPeer();
+            Registry.CurrentUser.DeleteSubKeyTree(SsoKey, false);
+            ATCredentialStoreWrapper.DeletePassword(ATUcSingleSignOnHelper.CredentialStoreKey);
+            SetupRegistry.Set(null, null);
+        }
+
+        public void Dispose()
+        {
+            StopPeer();
+            SetupRegistry.Set(null, null);
+        }
+
+        private static void StopPeer()
+        {
+            ATUcSingleSignOnProcessObserver.KillIfExist();
+            for (int i = 0; i < 50 && ATUcSingleSignOnProcessObserver.IsRunning() == true; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+
+        private static void StoreFoundServers(params StandInServer[] a_servers)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SsoKey + @"\Discovery"))
+            {
+                key.SetValue("ServerList", a_servers.Select(s => "Internal:" + s.Address).ToArray());
+            }
+        }
+
+        private static void StoreLastLogin(StandInServer a_server, bool a_connectedBefore = true)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SsoKey))
+            {
+                key.SetValue("AutoServerDiscovery", "False");
+                key.SetValue("AutoAuthentication", "False");
+                key.SetValue("LastLoginType", "Atlas");
+                key.SetValue("UcUsername", "alice");
+                key.SetValue("WasConnectedBeforeOnThisMachine", a_connectedBefore.ToString());
+                if (a_server != null)
+                {
+                    key.SetValue("ServerUri", "Internal:" + a_server.Address);
+                }
+            }
+            ATCredentialStoreWrapper.StorePassword(ATUcSingleSignOnHelper.CredentialStoreKey, Login("alice", "secret"), true);
+        }
+
+        private static ATClientConnector Create(ScriptedDialog a_dialog, bool a_automaticReconnect = false)
+        {
+            return ATClientConnector.CreateWithUcSingleSignOn<IStandInContract>(a_dialog, a_automaticReconnect);
+        }
+
+        [Fact]
+        public async Task AutoMode_FirstStart_AsksForCredentials_SavesSuccess_ThenReconnectsQuietly()
+        {
+            using (var server = StartServer())
+            {
+                StoreFoundServers(server);
+                var dialog = new ScriptedDialog(ScriptedDialog.Connect("alice", "wrong"), ScriptedDialog.Connect("alice", "secret"));
+                using (var connector = Create(dialog))
+                {
+                    OpenConnectionResult result = await connector.OpenAsync();
+
+                    Assert.Equal(ATConnectionState.Connected, result.State);
+                    Assert.Equal("alice", connector.UcUsername);
+                    Assert.Equal(new[] { ResX.Ids_Connection_NoAutoLogin, ResX.Ids_ConnectionLoginFailed }, dialog.Shown.Select(s => s.ErrorMessage));
+                    Assert.Equal("Internal:" + server.Address, ATClientConnectorUcSsoConfigManager.Instance.LoadLastServer());
+                    Assert.Equal("alice", ATClientConnectorUcSsoConfigManager.Instance.LoadLastUsername());
+                    connector.Close();
+                }
+
+                var quiet = new ScriptedDialog();
+                using (var connector = Create(quiet))
+                {
+                    Assert.Equal(ATConnectionState.Connected, (await connector.OpenAsync()).State);
+                    Assert.Empty(quiet.Shown);
+                    Assert.True(connector.WasConnectedBeforeOnThisMachine);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task AutoMode_CancelInTheDialog_WorksOffline()
+        {
+            using (var server = StartServer())
+            {
+                StoreFoundServers(server);
+                using (var connector = Create(new ScriptedDialog(ScriptedDialog.Cancel)))
+                {
+                    OpenConnectionResult result = await connector.OpenAsync();
+
+                    Assert.Equal(ATConnectionState.NotConnected, result.State);
+                    Assert.True(result.UserCanceled);
+                    Assert.Equal(0, server.LoggedInSessions);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task AutoMode_AllServersDown_AsksForAServer()
+        {
+            using (var server = StartServer())
+            {
+                StoreFoundServers(server);
+                server.Stop();
+                var dialog = new ScriptedDialog(ScriptedDialog.Cancel);
+                using (var connector = Create(dialog))
+                {
+                    OpenConnectionResult result = await connector.OpenAsync();
+
+                    Assert.Equal(ATConnectionState.NotConnected, result.State);
+                    var shown = Assert.Single(dialog.Shown);
+                    Assert.Equal(ResX.Ids_Connection_NoServerWithAutoConnection, shown.ErrorMessage);
+                    Assert.True(shown.Options.HasFlag(ATConnectionDialogUiOptions.ShowGetServerAddress));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ManualMode_StoredServer_AndUnknownServerAskedFor()
+        {
+            using (var server = StartServer())
+            {
+                StoreLastLogin(server);
+                var quiet = new ScriptedDialog();
+                using (var connector = Create(quiet))
+                {
+                    Assert.Equal(ATConnectionState.Connected, (await connector.OpenAsync()).State);
+                    Assert.Empty(quiet.Shown);
+                }
+
+                Registry.CurrentUser.DeleteSubKeyTree(SsoKey, false);
+                StoreLastLogin(null, false);
+                var dialog = new ScriptedDialog(ScriptedDialog.Connect("alice", "secret", "Internal:" + server.Address));
+                using (var connector = Create(dialog))
+                {
+                    Assert.Equal(ATConnectionState.Connected, (await connector.OpenAsync()).State);
+                    Assert.True(Assert.Single(dialog.Shown).Options.HasFlag(ATConnectionDialogUiOptions.ShowGetServerAddress));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ManualMode_WithServerUrisOnly_FallsBackToTheSetupServers()
+        {
+            using (var server = new StandInServer(ATServerAddressHelper.DefaultPort, new Dictionary<string, string> { { "alice", "secret" } }))
+            using (var other = StartServer())
+            {
+                server.Start();
+                SetupRegistry.Set("127.0.0.1", 1);
+                StoreLastLogin(other);
+                other.Stop();
+                using (var connector = Create(new ScriptedDialog()))
+                {
+                    Assert.Equal(ATConnectionState.Connected, (await connector.OpenAsync()).State);
+                    Assert.Equal(1, server.LoggedInSessions);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task OnlineMode_IsSharedByAllApps()
+        {
+            using (var server = StartServer())
+            {
+                StoreLastLogin(server);
+                using (var first = Create(new ScriptedDialog()))
+                using (var second = Create(new ScriptedDialog(), true))
+                {
+                    Assert.Equal(ATConnectionState.Connected, (await first.OpenAsync()).State);
+                    Assert.Equal(ATConnectionState.Connected, (await second.OpenAsync()).State);
+
+                    first.SwitchToOnlineOrOffline(false);
+
+                    Assert.True(await Eventually(() => second.State == ATConnectionState.NotConnected && !second.IsOnlineMode));
+                    Assert.True(await Eventually(() => first.State == ATConnectionState.NotConnected));
+
+                    first.SwitchToOnlineOrOffline(true);
+
+                    Assert.True(await Eventually(() => second.State == ATConnectionState.Connected && second.IsOnlineMode));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ClientMethods_RunThroughThePeer()
+        {
+            using (var server = StartServer())
+            {
+                StoreLastLogin(server);
+                using (var connector = Create(new ScriptedDialog()))
+                {
+                    await connector.OpenAsync();
+                    var service = connector.Unity.Resolve<IATUcSingleSignOnService>();
+
+                    service.RegisterAndReplaceClientMethod("Greet", p => new ATUcSingleSignOnMethodResult { MethodId = p.MethodId, Result = true, ErrorMessage = "hello" });
+                    var result = Assert.Single(service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam("Greet")));
+                    Assert.True(result.Result);
+                    Assert.Equal("hello", result.ErrorMessage);
+
+                    service.ClearRegisteredClientMethod("Greet");
+                    Assert.False(Assert.Single(service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam("Greet"))).Result);
+                    Assert.True(Assert.Single(service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam(ATUcSingleSignOnMethodParam.MethodIds.FlushLog))).Result);
+                    service.ShowConnectionSettings();
+                }
+            }
+        }
+
+        [Fact]
+        public async Task PeerChannel_StartsThePeer_AndReconnectsAfterItWasRestarted()
+        {
+            using (var connector = new ATUcSingleSignOnConnector())
+            {
+                var states = new List<ATConnectionState>();
+                connector.ConnectionToUcSingleSignOnChanged += (s, e) => { lock (states) states.Add(e.State); };
+                connector.Start();
+                Assert.True(connector.WaitForConnected(TimeSpan.FromSeconds(60), false));
+                Assert.True(ATUcSingleSignOnProcessObserver.IsRunning());
+                int lockId = connector.Connection.Lock();
+                Assert.True(lockId > 0);
+                var wrongId = Assert.Throws<FaultException<ExceptionDetail>>(() => connector.Connection.SetConnectionAllowed(lockId + 1, ATAllowedConnectionMode.Online));
+                Assert.Equal(typeof(ATUcSingleSignOnWrongIdException).FullName, wrongId.Detail.Type);
+                connector.Connection.Unlock(lockId);
+
+                StopPeer();
+
+                Assert.True(await Eventually(() => { lock (states) return states.Contains(ATConnectionState.NotConnected); }, 45));
+                Assert.True(connector.WaitForConnected(TimeSpan.FromSeconds(60), false));
+                connector.Stop();
+            }
+        }
+
+        [Fact]
+        public void PeerChannel_PeerThatCannotBeStarted_IsReported()
+        {
+            string peer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UcSingleSignOn.exe");
+            File.Move(peer, peer + ".away");
+            try
+            {
+                using (var connector = new ATUcSingleSignOnConnector())
+                {
+                    connector.Start();
+                    var error = Assert.Throws<ATConnectionException>(() => connector.WaitForConnected(TimeSpan.FromSeconds(5), true));
+                    Assert.Equal(ResX.Ids_ConnectionNoAccessToUcSsoObj.Value, error.Message);
+                    connector.Stop();
+                }
+            }
+            finally
+            {
+                File.Move(peer + ".away", peer);
+            }
+        }
+
+        [Fact]
+        public void Settings_AreSavedOnlyOverTheSameTimestamp()
+        {
+            var config = ATClientConnectorUcSsoConfigManager.Instance;
+            string token = config.LoadLastLoginData(out ATClientLoginData login, out ATServerAddressData server);
+            Assert.True(server.AutoServerDiscovery);
+
+            login = Login("alice", "secret");
+            login.SavePassword = true;
+            Assert.True(config.SaveLastLoginDataIfTimestampNotChanged(login, new ATServerAddressData("Internal:host:2230"), true, token));
+            Assert.False(config.SaveLastLoginDataIfTimestampNotChanged(Login("bob", "x"), new ATServerAddressData("Internal:other:2230"), true, token));
+
+            string newToken = config.LoadLastLoginData(out login, out server);
+            Assert.NotEqual(token, newToken);
+            Assert.Equal("alice", login.UcUsername);
+            Assert.Equal("secret", login.Password.ToUnsecureString());
+            Assert.Equal("host:2230", server.ServerAddress);
+            Assert.Equal("host:2230", config.LoadLastServer().Substring("Internal:".Length));
+        }
+    }
+}
