@@ -334,6 +334,7 @@ namespace CALBEREL.Atlas.Connection
 
         public void SetOperationTimeout(TimeSpan timeout)
         {
+            OperationTimeout = timeout;
             if (m_connectorBase?.Connection != null)
             {
                 ((IContextChannel)m_connectorBase.Connection).OperationTimeout = timeout;
@@ -359,13 +360,6 @@ namespace CALBEREL.Atlas.Connection
                     if (m_isStarted)
                     {
                         result = m_connectorBase.Open();
-
-                        // Applied after every base open that gave a channel, because each open can
-                        // produce a new channel with default timeouts.
-                        if (OperationTimeout != null && m_connectorBase.Connection != null)
-                        {
-                            ((IContextChannel)m_connectorBase.Connection).OperationTimeout = OperationTimeout.Value;
-                        }
                     }
                     else
                     {
@@ -555,6 +549,12 @@ namespace CALBEREL.Atlas.Connection
                 m_connectionStateInfo.UserInfo = GetClientUserInfo();
                 m_connectionStateInfo.ServerInfo = GetServerInfo();
                 m_connectionStateInfo.WcfSessionId = GetSessionId();
+                // Applied on every connect (open, restart or automatic reconnect), because each
+                // gives a new channel with default timeouts.
+                if (OperationTimeout != null)
+                {
+                    ((IContextChannel)m_connectorBase.Connection).OperationTimeout = OperationTimeout.Value;
+                }
 
                 // Each connect replaces the container registrations with the new channel object.
                 RegisterConnection(m_contractType, m_connectorBase.Connection);

@@ -209,10 +209,10 @@ namespace CALBEREL.Atlas.Connection
     public ATClientConnectorWithCustomLoginParam(Type a_contractType) :
       base(a_contractType)
     {
-      // Defaults target a local server on port 2030 with the admin account. Callers set real
-      // values before connecting.
+      // Defaults target a local server on the default port with the admin account. Callers set
+      // real values before connecting.
       this.ServerHost = "localhost";
-      this.ServerPort = 2030;
+      this.ServerPort = ATServerAddressHelper.DefaultPort;
       this.User = "admin";
       this.Password = "admin";
       this.IgnoreTrafficShaping = false;

@@ -3,6 +3,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using CALBEREL.Atlas.Connection.DataTransfer;
+using CALBEREL.Atlas.Connection.WcfExtensions;
 using CALBEREL.Atlas.CredentialStore;
 
 namespace CALBEREL.Atlas.Connection
@@ -182,12 +183,12 @@ namespace CALBEREL.Atlas.Connection
         }
 
         /// <summary>
-        /// Closes without reporting: a disposed connector has no listeners left.
+        /// Closes and logs out without reporting: a disposed connector has no listeners left.
         /// </summary>
         public void Dispose()
         {
             ConnectionStateChanged = null;
-            Close(string.Empty, false);
+            Close(string.Empty);
         }
 
         private string LoginUser()
@@ -293,6 +294,11 @@ namespace CALBEREL.Atlas.Connection
             if (channel != null)
             {
                 channel.Faulted -= OnChannelFaulted;
+                // The callback queues of the channel's session go with it.
+                if (channel.SessionId != null)
+                {
+                    ATClientTaskSchedulerCache.Instance.ConnectionClosed(channel.SessionId);
+                }
                 try
                 {
                     if (a_sendDeinitialize && channel.State == CommunicationState.Opened)

@@ -150,6 +150,7 @@ namespace CALBEREL.Atlas.License
     /// <summary>
     /// Exception class for errors while determining the hardware id
     /// </summary>
+    [Serializable]
     public class ATHardwareIdException : ATException
     {
         /// <summary>

@@ -59,7 +59,7 @@ namespace CALBEREL.Atlas.Log
 			// The source goes first and is separated from the message by a newline. String
 			// concatenation turns a null source or message into an empty string rather than
 			// throwing.
-			m_log.ASSERT(a_source + Environment.NewLine + a_msg, null, true);
+			m_log.ASSERT(a_source + Environment.NewLine + a_msg, null, false);
         }
 
         /// <inheritdoc/>
@@ -68,7 +68,7 @@ namespace CALBEREL.Atlas.Log
 			// Interpolating an Exception calls its ToString, so the log receives the type,
 			// message, stack trace and inner exceptions. A null exception produces nothing after
 			// the newline.
-			m_log.ASSERT($"{a_source}{Environment.NewLine}{a_msg}", null, true);
+			m_log.ASSERT($"{a_source}{Environment.NewLine}{a_msg}", null, false);
         }
 
         /// <inheritdoc/>
@@ -76,7 +76,7 @@ namespace CALBEREL.Atlas.Log
         {
 			// The format arguments are forwarded as they are, and formatting is left to the
 			// wrapped log. The source text becomes part of the string that is formatted.
-			m_log.ASSERT(a_source + Environment.NewLine + a_msg, a_msgArgs, true);
+			m_log.ASSERT(a_source + Environment.NewLine + a_msg, a_msgArgs, false);
         }
 
         /// <inheritdoc/>
@@ -115,9 +115,8 @@ namespace CALBEREL.Atlas.Log
         /// <inheritdoc/>
         public void WriteLine(string a_source, string a_msg)
         {
-            // The source is not included in the text here, unlike the overloads below. The event
-            // type is left to Auto at DebugHigh level.
-            m_log.TRACE(a_msg, null, ATLogEventType.Auto, ATLogLevel.DebugHigh);
+            // The event type is left to Auto at DebugHigh level.
+            m_log.TRACE(a_source + Environment.NewLine + a_msg, null, ATLogEventType.Auto, ATLogLevel.DebugHigh);
         }
 
         /// <inheritdoc/>
@@ -168,15 +167,13 @@ namespace CALBEREL.Atlas.Log
         /// <inheritdoc/>
         public void LOG_ALERT(ATLogEventType a_type, string a_source, string a_msg, params object[] a_msgArgs)
         {
-            // Only the message and its arguments reach the log in this overload. The event type is
-            // fixed to Auto.
-            m_log.TRACE(a_msg, a_msgArgs, ATLogEventType.Auto, ATLogLevel.Alert);
+            m_log.TRACE(a_source + Environment.NewLine + a_msg, a_msgArgs, a_type, ATLogLevel.Alert);
         }
 
         /// <inheritdoc/>
         public void LOG_ALERT(ATLogEventType a_type, string a_source, string a_msg)
         {
-            m_log.TRACE(a_source + Environment.NewLine + a_msg, null, ATLogEventType.Auto, ATLogLevel.Alert);
+            m_log.TRACE(a_source + Environment.NewLine + a_msg, null, a_type, ATLogLevel.Alert);
         }
 
         /// <inheritdoc/>

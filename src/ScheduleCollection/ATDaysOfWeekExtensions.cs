@@ -43,9 +43,9 @@ namespace CALBEREL.Atlas.ScheduleCollection
         }
 
         /// <summary>
-        /// Steps one flag forward in the order Monday..Sunday by shifting the bit left; Unknown
-        /// starts the cycle at Monday and Sunday ends it with Unknown, so callers loop Unknown
-        /// -&gt; Monday -&gt; ... -&gt; Sunday -&gt; Unknown.
+        /// Steps one flag forward in the order Monday..Sunday; Unknown starts the cycle at Monday
+        /// and Sunday ends it with Unknown, so callers loop Unknown -&gt; Monday -&gt; ... -&gt;
+        /// Sunday -&gt; Unknown.
         /// </summary>
         public static ATDaysOfWeek Increment(this ATDaysOfWeek a_days)
         {
@@ -57,8 +57,12 @@ namespace CALBEREL.Atlas.ScheduleCollection
             {
                 return ATDaysOfWeek.Unknown;
             }
+            if (a_days == ATDaysOfWeek.Saturday)
+            {
+                return ATDaysOfWeek.Sunday;
+            }
 
-            // Relies on the weekday flags being consecutive single bits from Monday up to Sunday;
+            // Relies on the weekday flags being consecutive single bits from Monday up to Saturday;
             // a combined mask here gives a shifted mask, not a next day.
             uint lo = (uint)a_days;
             lo <<= 1;

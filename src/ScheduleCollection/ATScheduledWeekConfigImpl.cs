@@ -242,8 +242,8 @@ namespace CALBEREL.Atlas.ScheduleCollection
                         year = start.Year + (DateTime.Now.Year - start.Year);
 
                         // check, if date is in past by month and day
-                        DateTime newStart = new DateTime(year, start.Month, start.Day, start.Hour, start.Minute, start.Second);
-                        if (newStart < DateTime.Now)
+                        DateTime newStart = new DateTime(year, start.Month, start.Day);
+                        if (newStart < DateTime.Today)
                         {
                             year++;
                         }
@@ -381,14 +381,13 @@ namespace CALBEREL.Atlas.ScheduleCollection
                 {
                     return true;
                 }
-                // Requires the same TimeZoneInfo instance, unlike DaysAreEqual which compares
+                // Requires an equal time zone (id and rules), unlike DaysAreEqual which compares
                 // offsets only.
-                if (!ReferenceEquals(scheduledWeek.GetTimeZoneInfo(), _timeZoneInfo))
+                if (!_timeZoneInfo.Equals(scheduledWeek.GetTimeZoneInfo()))
                 {
                     return false;
                 }
-                // GetExclusions of the other side also lists past exclusions while this side
-                // compares only its current ones, so counts differ once any exclusion was moved.
+                // Both sides compare their current and past exclusions.
                 if (!EqualDays(scheduledWeek.GetDays()) || !EqualExclusions(scheduledWeek.GetExclusions()))
                 {
                     return false;
@@ -556,9 +555,8 @@ namespace CALBEREL.Atlas.ScheduleCollection
                 // new day
                 else
                 {
-                    // The group is reset instead of started with newDay, so newDay cannot take in
-                    // the following days; Mon A, Tue B, Wed B gives three entries.
-                    remaining = null;
+                    // newDay starts the next group, so Mon A, Tue B, Wed B gives two entries.
+                    remaining = newDay;
                     newDays.Add(newDay);
                 }
             } while (currentDay != ATScheduledDaysOfWeek.Sunday);
@@ -675,8 +673,8 @@ namespace CALBEREL.Atlas.ScheduleCollection
         /// <returns></returns>
         private bool EqualExclusions(IReadOnlyList<IATScheduledExclusion> exclusions)
         {
-            GetExclusions();
-            if (_exclusions.Count != exclusions.Count)
+            List<ATScheduledExclusionImpl> own = (List<ATScheduledExclusionImpl>)GetExclusions();
+            if (own.Count != exclusions.Count)
             {
                 return false;
             }
@@ -689,13 +687,13 @@ namespace CALBEREL.Atlas.ScheduleCollection
             try
             {
                 // Compares by position, so equal sets added in a different order are not equal.
-                for (int i = 0; i < _exclusions.Count; i++)
+                for (int i = 0; i < own.Count; i++)
                 {
-                    if (_exclusions[i] == null || exclusions[i] == null)
+                    if (own[i] == null || exclusions[i] == null)
                     {
                         return false;
                     }
-                    if (!(_exclusions[i].IsEquals(exclusions[i])))
+                    if (!(own[i].IsEquals(exclusions[i])))
                     {
                         return false;
                     }

@@ -415,12 +415,11 @@ namespace CALBEREL.Atlas.ScheduleCollection
                 {
                     if (now.TimeOfDay <= i.Start.TimeOfDay)
                     {
-                        // Seconds are dropped, so 08:00:30 as a start gives 08:00:00 today.
-                        return new DateTime(now.Year, now.Month, now.Day, i.Start.Hour, i.Start.Minute, 0);
+                        return new DateTime(now.Year, now.Month, now.Day, i.Start.Hour, i.Start.Minute, i.Start.Second);
                     }
                     else if (now.TimeOfDay > i.Start.TimeOfDay && now.TimeOfDay < i.End.TimeOfDay)
                     {
-                        return new DateTime(now.Year, now.Month, now.Day, i.End.Hour, i.End.Minute, 0);
+                        return new DateTime(now.Year, now.Month, now.Day, i.End.Hour, i.End.Minute, i.End.Second);
                     }
                 }
                 return (now.AddDays(1)).Date;

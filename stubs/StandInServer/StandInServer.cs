@@ -104,10 +104,7 @@ namespace CALBEREL.Atlas.StandIn
         /// </summary>
         public void CloseAllSessions(string a_reason, int a_reconnectTryInSeconds)
         {
-            foreach (StandInService session in Sessions.Values)
-            {
-                session.Send(c => c.ConnectionClosingByServer(a_reason, a_reconnectTryInSeconds), nameof(IStandInCallback.ConnectionClosingByServer));
-            }
+            SendToAll(c => c.ConnectionClosingByServer(a_reason, a_reconnectTryInSeconds), nameof(IStandInCallback.ConnectionClosingByServer));
         }
 
         /// <summary>
@@ -116,9 +113,25 @@ namespace CALBEREL.Atlas.StandIn
         public void ChangeServerFlags(ATServerInfoStateFlags a_flags)
         {
             ServerInfo = new ATServerInfo { ServerInfoState = a_flags, ExternalAddress = ServerInfo.ExternalAddress };
-            foreach (StandInService session in Sessions.Values)
+            SendToAll(c => c.ServerInfoStateFlagsChanged(a_flags), nameof(IStandInCallback.ServerInfoStateFlagsChanged));
+        }
+
+        /// <summary>
+        /// Sends a base callback to every session. Mono raises neither Closed nor Faulted for a
+        /// client that went away, so a session whose send fails is dropped here.
+        /// </summary>
+        private void SendToAll(Action<IStandInCallback> a_callback, string a_operation)
+        {
+            foreach (KeyValuePair<string, StandInService> session in Sessions)
             {
-                session.Send(c => c.ServerInfoStateFlagsChanged(a_flags), nameof(IStandInCallback.ServerInfoStateFlagsChanged));
+                try
+                {
+                    session.Value.Send(a_callback, a_operation);
+                }
+                catch (Exception ex) when (ex is CommunicationException || ex is ObjectDisposedException || ex is TimeoutException)
+                {
+                    Sessions.TryRemove(session.Key, out _);
+                }
             }
         }
 

@@ -3,7 +3,8 @@
 // of the user: one lock for connecting (a wrong lock id is refused with
 // ATUcSingleSignOnWrongIdException), the online/offline mode shared by the apps and told to all of
 // them when it changes, the session flags, the time of the last connection try, the apps' state
-// reports and the broadcast of client methods. It ends when no app was connected for a while.
+// reports and the broadcast of client methods. An app that has gone is dropped and its lock freed.
+// It ends when no app was connected for a while.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,6 +17,8 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
 using CALBEREL.Atlas.Connection;
 using CALBEREL.Atlas.Connection.UcSingleSignOn;
 using CALBEREL.Atlas.ExternalProcess.Shared;
@@ -23,11 +26,51 @@ using CALBEREL.Atlas.StandIn;
 
 namespace CALBEREL.Atlas.UcSingleSignOn
 {
+    /// <summary>
+    /// The peer's side of IATUcSingleSignOnContract, with the same messages. Mono's service reads
+    /// the answer to a two-way callback from the channel where the app's own calls arrive, and
+    /// mixes the two; within a call of the app, that app's messages wait until the call ends. So
+    /// the peer takes ExecuteMethodOnAllClients one-way and answers it later with the message
+    /// ExecuteMethodOnAllClientsResponse, sends ExecuteMethod one-way, and takes the app's
+    /// answer, the message ExecuteMethodResponse, as a call of the app.
+    /// </summary>
+    [ServiceContract(Name = nameof(IATUcSingleSignOnContract), SessionMode = SessionMode.Required, CallbackContract = typeof(IPeerCallback))]
+    public interface IPeerContract
+    {
+        [OperationContract] void Initialize();
+        [OperationContract] void Deinitialize();
+        [OperationContract] bool IsConnectionAlive();
+        [OperationContract] int Lock(TimeSpan a_wait);
+        [OperationContract] void Unlock(int a_lockId);
+        [OperationContract] ATUcSsoSessionStateFlags GetSessionFlags(int a_lockId);
+        [OperationContract] ATAllowedConnectionMode GetConnectionAllowed();
+        [OperationContract] void SetConnectionAllowed(int a_lockId, ATAllowedConnectionMode a_mode);
+        [OperationContract] void SetConnectionState(ATConnectionState a_state, string a_connectedUsername, string a_clientName, string a_errorDescription);
+        [OperationContract] long GetTimeOfLastConnectionTryInSeconds(int a_lockId);
+        [OperationContract] void SetConnectionTryTime(int a_lockId);
+        [OperationContract] void SwitchToOnlineOrOfflineMode(bool a_isOnline);
+        [OperationContract(IsOneWay = true)] void ExecuteMethodOnAllClients(ATUcSingleSignOnMethodParam a_param);
+        [OperationContract] void ShowConnectionSettings();
+        [OperationContract(IsOneWay = true)] void ExecuteMethodResponse(ATUcSingleSignOnMethodResult ExecuteMethodResult);
+    }
+
+    public interface IPeerCallback
+    {
+        [OperationContract(IsOneWay = true)]
+        void IsConnectionAllowedByUserChanged(ATAllowedConnectionMode a_connectionAllowedStateNew);
+
+        [OperationContract(IsOneWay = true)]
+        void ExecuteMethod(ATUcSingleSignOnMethodParam a_param);
+
+        [OperationContract(IsOneWay = true)]
+        void ExecuteMethodOnAllClientsResponse(List<ATUcSingleSignOnMethodResult> ExecuteMethodOnAllClientsResult);
+    }
+
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    public class UcSingleSignOnPeer : IATUcSingleSignOnContract
+    public class UcSingleSignOnPeer : IPeerContract
     {
         private static readonly object s_lock = new object();
-        private static readonly ConcurrentDictionary<UcSingleSignOnPeer, IATUcSingleSignOnCallbackContract> s_sessions = new ConcurrentDictionary<UcSingleSignOnPeer, IATUcSingleSignOnCallbackContract>();
+        private static readonly ConcurrentDictionary<UcSingleSignOnPeer, IPeerCallback> s_sessions = new ConcurrentDictionary<UcSingleSignOnPeer, IPeerCallback>();
         private static int s_lastLockId;
         private static int s_lockId;
         private static UcSingleSignOnPeer s_lockOwner;
@@ -36,11 +79,13 @@ namespace CALBEREL.Atlas.UcSingleSignOn
         private static DateTime s_lastConnectionTry;
         private static DateTime s_lastSession = DateTime.UtcNow;
 
-        private readonly IATUcSingleSignOnCallbackContract m_callback;
+        private readonly IPeerCallback m_callback;
+        private DateTime m_lastCall = DateTime.UtcNow;
+        private readonly ConcurrentQueue<TaskCompletionSource<ATUcSingleSignOnMethodResult>> m_answers = new ConcurrentQueue<TaskCompletionSource<ATUcSingleSignOnMethodResult>>();
 
         public UcSingleSignOnPeer()
         {
-            m_callback = OperationContext.Current.GetCallbackChannel<IATUcSingleSignOnCallbackContract>();
+            m_callback = OperationContext.Current.GetCallbackChannel<IPeerCallback>();
             OperationContext.Current.Channel.Closed += (s, e) => Leave();
             OperationContext.Current.Channel.Faulted += (s, e) => Leave();
         }
@@ -52,7 +97,15 @@ namespace CALBEREL.Atlas.UcSingleSignOn
 
         public void Deinitialize() => Leave();
 
-        public bool IsConnectionAlive() => true;
+        /// <summary>
+        /// Each app asks every 10 s (its keep-alive). Mono raises neither Closed nor Faulted for
+        /// an app that went away, so an app silent for three of those is taken as gone.
+        /// </summary>
+        public bool IsConnectionAlive()
+        {
+            m_lastCall = DateTime.UtcNow;
+            return true;
+        }
 
         public int Lock(TimeSpan a_wait)
         {
@@ -142,29 +195,50 @@ namespace CALBEREL.Atlas.UcSingleSignOn
         public void SwitchToOnlineOrOfflineMode(bool a_isOnline) => ChangeMode(a_isOnline ? ATAllowedConnectionMode.Online : ATAllowedConnectionMode.Offline);
 
         /// <summary>
-        /// Runs the method on every app. Mono matches the answer of a callback to another session
-        /// only within a call of that session, so there the other apps answer only within a short
-        /// wait, else their result says why not.
+        /// Runs the method on every app, and answers the request with their results once all have
+        /// answered; an app that does not answer within 20 s is reported so.
         /// </summary>
-        public List<ATUcSingleSignOnMethodResult> ExecuteMethodOnAllClients(ATUcSingleSignOnMethodParam a_param)
+        public void ExecuteMethodOnAllClients(ATUcSingleSignOnMethodParam a_param)
         {
-            var results = new List<ATUcSingleSignOnMethodResult>();
-            foreach (KeyValuePair<UcSingleSignOnPeer, IATUcSingleSignOnCallbackContract> session in s_sessions.ToArray())
+            UniqueId request = OperationContext.Current.IncomingMessageHeaders.MessageId;
+            var answers = new List<Task<ATUcSingleSignOnMethodResult>>();
+            foreach (KeyValuePair<UcSingleSignOnPeer, IPeerCallback> session in s_sessions.ToArray())
             {
+                var answer = new TaskCompletionSource<ATUcSingleSignOnMethodResult>();
+                session.Key.m_answers.Enqueue(answer);
+                answers.Add(answer.Task);
                 try
                 {
-                    if (session.Key != this)
-                    {
-                        ((IContextChannel)session.Value).OperationTimeout = TimeSpan.FromSeconds(2);
-                    }
-                    results.Add(session.Value.ExecuteMethod(a_param) ?? new ATUcSingleSignOnMethodResult { MethodId = a_param.MethodId });
+                    session.Value.ExecuteMethod(a_param);
                 }
                 catch (Exception ex)
                 {
-                    results.Add(new ATUcSingleSignOnMethodResult { MethodId = a_param.MethodId, Result = false, ErrorMessage = ex.Message });
+                    session.Key.Leave();
+                    answer.TrySetResult(new ATUcSingleSignOnMethodResult { MethodId = a_param.MethodId, ErrorMessage = ex.Message });
                 }
             }
-            return results;
+            Task.Run(() =>
+            {
+                List<ATUcSingleSignOnMethodResult> results = answers
+                    .Select(a => a.Wait(TimeSpan.FromSeconds(20)) ? a.Result : new ATUcSingleSignOnMethodResult { MethodId = a_param.MethodId, ErrorMessage = "The app did not answer." })
+                    .ToList();
+                using (new OperationContextScope((IContextChannel)m_callback))
+                {
+                    OperationContext.Current.OutgoingMessageHeaders.RelatesTo = request;
+                    m_callback.ExecuteMethodOnAllClientsResponse(results);
+                }
+            });
+        }
+
+        /// <summary>
+        /// An app's answer to ExecuteMethod; an app answers its callbacks in the order they came.
+        /// </summary>
+        public void ExecuteMethodResponse(ATUcSingleSignOnMethodResult ExecuteMethodResult)
+        {
+            if (m_answers.TryDequeue(out TaskCompletionSource<ATUcSingleSignOnMethodResult> answer))
+            {
+                answer.TrySetResult(ExecuteMethodResult);
+            }
         }
 
         public void ShowConnectionSettings()
@@ -175,7 +249,7 @@ namespace CALBEREL.Atlas.UcSingleSignOn
         private void ChangeMode(ATAllowedConnectionMode a_mode)
         {
             s_mode = a_mode;
-            foreach (KeyValuePair<UcSingleSignOnPeer, IATUcSingleSignOnCallbackContract> session in s_sessions.ToArray())
+            foreach (KeyValuePair<UcSingleSignOnPeer, IPeerCallback> session in s_sessions.ToArray())
             {
                 try
                 {
@@ -183,7 +257,8 @@ namespace CALBEREL.Atlas.UcSingleSignOn
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine($"The mode change did not reach an app: {ex.Message}");
+                    Console.WriteLine($"The mode change did not reach an app, which is dropped: {ex.Message}");
+                    session.Key.Leave();
                 }
             }
         }
@@ -224,11 +299,16 @@ namespace CALBEREL.Atlas.UcSingleSignOn
             Uri address = ATExternalProcessHelper.CreateAddress(ATUcSingleSignOnHelper.CreateUcSingleSignOnAddressName());
             var host = new ServiceHost(typeof(UcSingleSignOnPeer));
             host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
-            host.AddServiceEndpoint(typeof(IATUcSingleSignOnContract), ShortAcceptBindingElement.Wrap(ATExternalProcessHelper.CreateBinding()), address);
+            host.AddServiceEndpoint(typeof(IPeerContract), ShortAcceptBindingElement.Wrap(ATExternalProcessHelper.CreateBinding()), address);
             host.Open();
             Console.WriteLine($"Serving on {address}");
             while (!s_sessions.IsEmpty || DateTime.UtcNow - s_lastSession < a_idleExit)
             {
+                foreach (UcSingleSignOnPeer session in s_sessions.Keys.Where(s => DateTime.UtcNow - s.m_lastCall > TimeSpan.FromSeconds(30)))
+                {
+                    Console.WriteLine("An app that no longer asks is dropped.");
+                    session.Leave();
+                }
                 Thread.Sleep(500);
             }
             // Listeners first: aborting Mono's host while a TCP accept is pending ends the process

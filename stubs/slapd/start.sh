@@ -9,7 +9,7 @@ port=$2
 here=$(cd "$(dirname "$0")" && pwd)
 slapd=/usr/sbin/slapd
 # A server that an earlier run left on the port is stopped first.
-pkill -f "slapd .*-h ldap://127.0.0.1:$port/" && sleep 0.5 || true
+[ -s "$dir/slapd.pid" ] && kill "$(cat "$dir/slapd.pid")" 2>/dev/null && sleep 0.5 || true
 rm -rf "$dir" && mkdir -p "$dir/db"
 cat > "$dir/slapd.conf" <<CONF
 include /etc/ldap/schema/core.schema

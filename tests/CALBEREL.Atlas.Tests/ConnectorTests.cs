@@ -74,6 +74,11 @@ namespace CALBEREL.Atlas.Tests
                         connector.Close();
                     }
                 }
+                using (var connector = ATClientConnector.CreateWithCustomLogin<IStandInContract>(server.Address.ToString(), Login("alice", "secret"), false))
+                {
+                    connector.OpenInstantly();
+                }
+                Assert.Equal(0, server.LoggedInSessions);
             }
         }
 
@@ -161,9 +166,12 @@ namespace CALBEREL.Atlas.Tests
         public async Task BaseCallbacks_ReachTheConnector()
         {
             using (var server = StartServer())
+            using (var gone = ATClientConnector.CreateWithCustomLogin<IStandInContract>(server.Address.ToString(), Login("alice", "secret"), false))
             using (var connector = ATClientConnector.CreateWithCustomLogin<IStandInContract>(server.Address.ToString(), Login("alice", "secret"), false))
             {
+                gone.OpenInstantly();
                 connector.OpenInstantly();
+                gone.Close();
 
                 server.ChangeServerFlags(ATServerInfoStateFlags.None);
                 await Task.Delay(500);
@@ -255,6 +263,7 @@ namespace CALBEREL.Atlas.Tests
             Assert.Equal("bob", login.UcUsername);
             Assert.Equal("pw", login.Password.ToUnsecureString());
             Assert.Same(login, param.CreateLoginData());
+            Assert.Equal(new Uri("net.tcp://localhost:2230"), new ATClientConnectorWithCustomLoginParam(typeof(IStandInContract)).CreateServerUri());
 
             Assert.Equal(new[] { ATClientLoginMode.WindowsIntegrated, ATClientLoginMode.WindowsWithUserCredentials, ATClientLoginMode.Atlas }, ATClientLoginModeHelper.GetAll());
             Assert.False(string.IsNullOrEmpty(ATConnectionResourceHelper.Create_InvalidTicket().Value));

@@ -34,9 +34,16 @@ namespace CALBEREL.Atlas.Tests
                 bridge.LOG_WARNING("src", new ATFormatString("value {0}", 1));
                 bridge.LOG_ERROR(ATLogEventType.Information, "src", "count {0}", 5);
                 bridge.LOG_DEBUG("src", "too verbose");
+                bridge.Fail("Billing", "unreachable");
+                bridge.LOG_ALERT(ATLogEventType.Warning, "Billing", "paper low");
+                bridge.LOG_ALERT(ATLogEventType.Information, "Billing", "tray {0} empty", 2);
 
                 var lines = listener.Lines.Where(l => l.Contains("[bridge-test]")).ToList();
-                Assert.Equal(2, lines.Count);
+                Assert.Equal(5, lines.Count);
+                Assert.EndsWith("ASSERT: Billing\nunreachable", lines[2].Replace("\r", ""));
+                Assert.Contains("Warning [bridge-test]", lines[3]);
+                Assert.Contains("Information [bridge-test]", lines[4]);
+                Assert.EndsWith("Billing\ntray 2 empty", lines[4].Replace("\r", ""));
                 Assert.Contains("Warning [bridge-test]", lines[0]);
                 Assert.EndsWith("src\nvalue 1", lines[0].Replace("\r", ""));
                 Assert.Contains("Information [bridge-test]", lines[1]);

@@ -144,6 +144,7 @@ namespace CALBEREL.Atlas.Tests
                 Assert.Throws<TimeoutException>(() => contract.Wait(2500));
                 Assert.True(await Eventually(() => { lock (events) return events.Any(e => e.State == ATConnectionState.Disconnected); }));
                 Assert.True(await Eventually(() => connector.State == ATConnectionState.Connected));
+                Assert.Equal(TimeSpan.FromSeconds(1), connector.GetOperationTimeout());
             }
         }
     }

@@ -61,6 +61,13 @@ namespace CALBEREL.Atlas.Tests
             Assert.Equal(new[] { 8, 13 }, days[0].Times.Select(t => t.Start.Hour));
             Assert.False(config.IsEmpty);
             Assert.Contains("Holiday", config.ToString());
+
+            config = ATScheduledWeekConfigFactory.GetAnInstance();
+            config.AddDays(ATScheduledDaysOfWeek.Monday, Times(8, 12, 13, 15));
+            config.AddDays(ATScheduledDaysOfWeek.Tuesday | ATScheduledDaysOfWeek.Wednesday | ATScheduledDaysOfWeek.Thursday | ATScheduledDaysOfWeek.Friday, Times(8, 17));
+            config.AddDays(ATScheduledDaysOfWeek.Saturday | ATScheduledDaysOfWeek.Sunday, Times(9, 12, 13, 16));
+            Assert.Equal(3, config.GetDays().Count);
+            Assert.Equal(3, config.GetOldObjForClientCompability().Days.Count);
         }
 
         [Fact]
@@ -77,10 +84,13 @@ namespace CALBEREL.Atlas.Tests
             config.AddExclusion(past, "Fair", null, false, new DateTime(2001, 1, 1, 10, 0, 0), new DateTime(2001, 1, 2, 10, 0, 0));
             config.AddExclusion(id, "Christmas", null, true, new DateTime(2001, 12, 24), new DateTime(2002, 1, 2));
             Assert.Throws<ArgumentOutOfRangeException>(() => config.AddExclusion(id, "again", null, false, Day, DateTime.MinValue));
+            var today = Guid.NewGuid();
+            config.AddExclusion(today, "Anniversary", null, true, new DateTime(2012, DateTime.Today.Month, DateTime.Today.Day), DateTime.MinValue);
 
             var exclusions = config.GetExclusions();
 
-            Assert.Equal(new[] { id, past }, exclusions.Select(e => e.ID));
+            Assert.Equal(new[] { id, today, past }, exclusions.Select(e => e.ID));
+            Assert.Equal(DateTime.Today, exclusions[1].Start);
             var christmas = exclusions[0];
             Assert.True(christmas.End > DateTime.Now);
             Assert.True(christmas.Start.Year >= DateTime.Now.Year - 1);
@@ -120,6 +130,7 @@ namespace CALBEREL.Atlas.Tests
 
             var worker = config.CreateWorker();
             Assert.True(worker.GetIsItNowWithinBusinessHours().Item1);
+            Assert.Equal(Day.AddDays(1).AddSeconds(-1), ((ATScheduledWeekWorkerImpl)worker).GetNextChangeTime(Day.AddHours(23.99)));
             worker.Dispose();
             Assert.Single(config.GetDays());
 
@@ -166,6 +177,15 @@ namespace CALBEREL.Atlas.Tests
             Assert.True(copy.DaysAreEqual(a));
             Assert.False(copy.IsEqual(a));
             Assert.Throws<ArgumentNullException>(() => a.IsEqual(null));
+
+            b = OfficeWeek();
+            foreach (var week in new[] { a, b })
+            {
+                week.SetTimeZone(TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin"));
+                week.AddExclusion(new Guid("22222222-2222-2222-2222-222222222222"), "Fair", null, false, Day, DateTime.MinValue);
+            }
+            Assert.True(a.IsEqual(b));
+            Assert.True(b.IsEqual(a));
         }
 
         [Fact]
@@ -221,6 +241,7 @@ namespace CALBEREL.Atlas.Tests
             Assert.True(days.IsEqual(DayOfWeek.Monday));
             Assert.Equal(ATDaysOfWeek.Sunday | ATDaysOfWeek.Thursday, days.DayBevore());
             Assert.Equal(ATDaysOfWeek.Tuesday | ATDaysOfWeek.Saturday, days.DayAfter());
+            Assert.Equal(ATDaysOfWeek.Sunday, ATDaysOfWeek.Saturday.Increment());
             ATDaysOfWeek.Monday.RemoveFrom(ref days);
             Assert.Equal(ATDaysOfWeek.Friday, days);
         }

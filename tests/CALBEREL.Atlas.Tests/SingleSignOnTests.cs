@@ -103,6 +103,52 @@ namespace CALBEREL.Atlas.Tests
             ATCredentialStoreWrapper.StorePassword(ATUcSingleSignOnHelper.CredentialStoreKey, Login("alice", "secret"), true);
         }
 
+        /// <summary>
+        /// Another app of the user, in a process of its own: the stand-in server's program in its
+        /// single sign-on mode.
+        /// </summary>
+        private sealed class OtherApp : IDisposable
+        {
+            private readonly Process m_process;
+            private readonly List<string> m_lines = new List<string>();
+
+            public OtherApp(string a_flags = "")
+            {
+                // The peer writes to the output of the app that started it; started from here, it
+                // does not write to a pipe that ends with the other app.
+                using (var peer = new ATUcSingleSignOnConnector())
+                {
+                    peer.Start();
+                    Assert.True(peer.WaitForConnected(TimeSpan.FromSeconds(60), false));
+                }
+                string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StandInServer.exe");
+                m_process = Process.Start(new ProcessStartInfo("mono", $"\"{program}\" --sso-app {a_flags}") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+                m_process.OutputDataReceived += (s, e) => { lock (m_lines) if (e.Data != null) m_lines.Add(e.Data); };
+                m_process.BeginOutputReadLine();
+            }
+
+            public string[] Lines { get { lock (m_lines) return m_lines.ToArray(); } }
+
+            public string State => Lines.LastOrDefault(l => l.StartsWith("State "))?.Substring(6);
+
+            public void Send(string a_line) => m_process.StandardInput.WriteLine(a_line);
+
+            public void Kill() => m_process.Kill();
+
+            public void Dispose()
+            {
+                if (!m_process.HasExited)
+                {
+                    m_process.StandardInput.Close();
+                    if (!m_process.WaitForExit(20000))
+                    {
+                        m_process.Kill();
+                    }
+                }
+                m_process.Dispose();
+            }
+        }
+
         private static ATClientConnector Create(ScriptedDialog a_dialog, bool a_automaticReconnect = false)
         {
             return ATClientConnector.CreateWithUcSingleSignOn<IStandInContract>(a_dialog, a_automaticReconnect);
@@ -223,19 +269,40 @@ namespace CALBEREL.Atlas.Tests
             {
                 StoreLastLogin(server);
                 using (var first = Create(new ScriptedDialog()))
-                using (var second = Create(new ScriptedDialog(), true))
+                using (var second = new OtherApp("--reconnect"))
                 {
                     Assert.Equal(ATConnectionState.Connected, (await first.OpenAsync()).State);
-                    Assert.Equal(ATConnectionState.Connected, (await second.OpenAsync()).State);
+                    Assert.True(await Eventually(() => second.State == "Connected", 60));
 
                     first.SwitchToOnlineOrOffline(false);
 
-                    Assert.True(await Eventually(() => second.State == ATConnectionState.NotConnected && !second.IsOnlineMode));
-                    Assert.True(await Eventually(() => first.State == ATConnectionState.NotConnected));
+                    Assert.True(await Eventually(() => second.State == "Disconnected"));
+                    Assert.True(await Eventually(() => first.State == ATConnectionState.NotConnected && !first.IsOnlineMode));
 
                     first.SwitchToOnlineOrOffline(true);
 
-                    Assert.True(await Eventually(() => second.State == ATConnectionState.Connected && second.IsOnlineMode));
+                    Assert.True(await Eventually(() => second.State == "Connected" && first.State == ATConnectionState.Connected, 30));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task Lock_OfAnAppThatIsGone_IsFreed()
+        {
+            using (var server = StartServer())
+            {
+                StoreFoundServers(server);
+                using (var connector = Create(new ScriptedDialog()))
+                {
+                    using (var other = new OtherApp("--hang-in-dialog"))
+                    {
+                        Assert.True(await Eventually(() => other.Lines.Contains("Dialog shown"), 60));
+                        other.Kill();
+                    }
+                    StoreLastLogin(server);
+                    Task<OpenConnectionResult> open = connector.OpenAsync();
+                    Assert.Same(open, await Task.WhenAny(open, Task.Delay(45000)));
+                    Assert.Equal(ATConnectionState.Connected, open.Result.State);
                 }
             }
         }
@@ -247,18 +314,22 @@ namespace CALBEREL.Atlas.Tests
             {
                 StoreLastLogin(server);
                 using (var connector = Create(new ScriptedDialog()))
+                using (var other = new OtherApp())
                 {
                     await connector.OpenAsync();
+                    Assert.True(await Eventually(() => other.State == "Connected", 60));
                     var service = connector.Unity.Resolve<IATUcSingleSignOnService>();
 
                     service.RegisterAndReplaceClientMethod("Greet", p => new ATUcSingleSignOnMethodResult { MethodId = p.MethodId, Result = true, ErrorMessage = "hello" });
-                    var result = Assert.Single(service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam("Greet")));
-                    Assert.True(result.Result);
-                    Assert.Equal("hello", result.ErrorMessage);
+                    var results = service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam("Greet"));
+                    Assert.Equal(new[] { "hello", "hello from the app" }, results.Select(r => r.ErrorMessage).OrderBy(m => m));
+                    Assert.All(results, r => Assert.True(r.Result));
+                    Assert.Contains("Greet ran", other.Lines);
 
                     service.ClearRegisteredClientMethod("Greet");
-                    Assert.False(Assert.Single(service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam("Greet"))).Result);
-                    Assert.True(Assert.Single(service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam(ATUcSingleSignOnMethodParam.MethodIds.FlushLog))).Result);
+                    results = service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam("Greet"));
+                    Assert.Equal(new[] { false, true }, results.Select(r => r.Result).OrderBy(r => r));
+                    Assert.Equal(new[] { true, true }, service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam(ATUcSingleSignOnMethodParam.MethodIds.FlushLog)).Select(r => r.Result));
                     service.ShowConnectionSettings();
                 }
             }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using CALBEREL.Atlas.License;
 using CALBEREL.Atlas.Remoting;
 using CALBEREL.Atlas.Remoting.SSPI;
 using CALBEREL.Atlas.Resource;
@@ -51,6 +52,13 @@ namespace CALBEREL.Atlas.Tests
                 a_client.Step(server.Data);
             }
             return server;
+        }
+
+        /// <summary>A stream that returns at most 5 bytes a Read.</summary>
+        private sealed class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] a_buffer) : base(a_buffer) { }
+            public override int Read(byte[] a_buffer, int a_offset, int a_count) => base.Read(a_buffer, a_offset, Math.Min(a_count, 5));
         }
 
         private static GssClient NtlmClient() => new GssClient($"{NtlmUserFixture.Domain}\\{NtlmUserFixture.User}", NtlmUserFixture.Password, GssClient.Ntlmssp);
@@ -154,7 +162,7 @@ namespace CALBEREL.Atlas.Tests
                 var stream = server.VerifyMessage(new MemoryStream(Block(client.Sign(message), message)));
                 Assert.Equal(message, ((MemoryStream)stream).ToArray());
 
-                var signed = (MemoryStream)server.SignMessage(new MemoryStream(message));
+                var signed = (MemoryStream)server.SignMessage(new TrickleStream(message));
                 reader = new BinaryReader(new MemoryStream(signed.ToArray()));
                 blockSignature = Convert.FromBase64String(Encoding.ASCII.GetString(reader.ReadBytes(reader.ReadInt32())));
                 Assert.True(client.Verify(reader.ReadBytes(message.Length), blockSignature));
@@ -202,7 +210,7 @@ namespace CALBEREL.Atlas.Tests
                 server.DecryptMessageBlock(ref clientBlock, ref decrypted);
                 Assert.Equal(message, decrypted);
 
-                var encrypted = server.EncryptMessage(new MemoryStream(message));
+                var encrypted = server.EncryptMessage(new TrickleStream(message));
                 Assert.Equal(message, client.Unseal(Convert.FromBase64String(new StreamReader(encrypted).ReadToEnd())));
 
                 var stream = server.DecryptMessage(new MemoryStream(Encoding.ASCII.GetBytes(Convert.ToBase64String(client.Seal(message)))));
@@ -234,6 +242,7 @@ namespace CALBEREL.Atlas.Tests
             Assert.Equal("Unix User\\root", ATSID.Create("S-1-22-1-0").Name);
             Assert.Equal("S-1-22-1-4294967", ATSID.Create("S-1-22-1-4294967").Name);
 
+            Assert.Equal("S-1-0x123456789abc-7", ATSID.Create("S-1-0x123456789abc-7").ToString());
             Assert.Null(ATSID.Create("S-1-x-5"));
             Assert.Null(ATSID.Create(new byte[] { 2, 0, 0, 0, 0, 0, 0, 5 }));
             Assert.Null(ATSID.CreateFromName("no-such-account-here"));
@@ -246,11 +255,18 @@ namespace CALBEREL.Atlas.Tests
             Assert.Equal(SEC_E_MESSAGE_ALTERED, sspi.ErrorCode);
             Assert.Contains(SEC_E_MESSAGE_ALTERED.ToString(), sspi.Message);
 
+            T RoundTrip<T>(T a_exception)
+            {
+                var stream = new MemoryStream();
+                new BinaryFormatter().Serialize(stream, a_exception);
+                stream.Position = 0;
+                return (T)new BinaryFormatter().Deserialize(stream);
+            }
+            Assert.Equal(SEC_E_MESSAGE_ALTERED, RoundTrip(sspi).ErrorCode);
+            Assert.Equal("no disk", RoundTrip(new ATHardwareIdException("no disk")).Message);
+
             var remoting = new ATRemotingException(new ATResourceString("Channel {0} closed", "tcp"), new InvalidOperationException());
-            var stream = new MemoryStream();
-            new BinaryFormatter().Serialize(stream, remoting);
-            stream.Position = 0;
-            var copy = (ATRemotingException)new BinaryFormatter().Deserialize(stream);
+            var copy = RoundTrip(remoting);
             Assert.Equal("Channel tcp closed", copy.Message);
             Assert.IsType<InvalidOperationException>(copy.InnerException);
         }

@@ -5,6 +5,7 @@ using CALBEREL.Atlas.Resource;
 
 namespace CALBEREL.Atlas.Remoting.SSPI
 {
+	[Serializable]
 	public class ATSSPIException : ATRemotingException
 	{
 		/// <summary>

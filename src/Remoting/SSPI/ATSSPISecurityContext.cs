@@ -223,8 +223,8 @@ namespace CALBEREL.Atlas.Remoting.SSPI
             // The stream must be seekable. It is rewound and read in full from the start, whatever
             // its current position.
             a_stream.Position = 0;
-            Byte[] tmpSrc = new Byte[a_stream.Length];
-            a_stream.Read(tmpSrc, 0, tmpSrc.Length);
+            // ReadBytes reads on until the whole length is in, however little each Read returns.
+            Byte[] tmpSrc = new BinaryReader(a_stream).ReadBytes((int)a_stream.Length);
 
             byte[] l_signature = null;
             SignMessage(ref tmpSrc, out l_signature);
@@ -364,8 +364,8 @@ namespace CALBEREL.Atlas.Remoting.SSPI
         {
             // The stream must be seekable; it is read in full from position 0.
             a_stream.Position = 0;
-            Byte[] tmpSrc = new Byte[a_stream.Length];
-            a_stream.Read(tmpSrc, 0, tmpSrc.Length);
+            // ReadBytes reads on until the whole length is in, however little each Read returns.
+            Byte[] tmpSrc = new BinaryReader(a_stream).ReadBytes((int)a_stream.Length);
 
             byte[] l_encryptedMsg = null;
             EncryptMessage(ref tmpSrc, out l_encryptedMsg);

@@ -214,8 +214,8 @@ namespace CALBEREL.Atlas.Runtime.InteropServices
 				if (sid.IdentifierAuthority.Value[0] != 0 || sid.IdentifierAuthority.Value[1] != 0)
 				{
 					// The top two authority bytes are set, so the value does not fit in 32 bits
-					// and all six bytes are printed in hex.
-					sidstr.AppendFormat("0x{0:x2}0x{1:x2}0x{2:x2}0x{3:x2}0x{4:x2}0x{5:x2}",
+					// and all six bytes are printed as 0x and 12 hex digits.
+					sidstr.AppendFormat("0x{0:x2}{1:x2}{2:x2}{3:x2}{4:x2}{5:x2}",
 						sid.IdentifierAuthority.Value[0],
 						sid.IdentifierAuthority.Value[1],
 						sid.IdentifierAuthority.Value[2],
