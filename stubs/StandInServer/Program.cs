@@ -49,8 +49,7 @@ namespace CALBEREL.Atlas.StandIn
 
         /// <summary>
         /// Prints "State X" for each connection state and "Greet ran" when the client method
-        /// "Greet" runs; takes the lines "online", "offline" and "exec &lt;method id&gt;" (which prints
-        /// "Result &lt;result&gt; &lt;error message&gt;" for each app) until its standard input ends.
+        /// "Greet" runs, until its standard input ends.
         /// </summary>
         private static int RunSsoApp(bool a_automaticReconnect, bool a_hangInDialog)
         {
@@ -64,20 +63,7 @@ namespace CALBEREL.Atlas.StandIn
                     return new ATUcSingleSignOnMethodResult { MethodId = p.MethodId, Result = true, ErrorMessage = "hello from the app" };
                 });
                 connector.OpenAsync();
-                for (string line; (line = Console.ReadLine()) != null;)
-                {
-                    if (line == "online" || line == "offline")
-                    {
-                        connector.SwitchToOnlineOrOffline(line == "online");
-                    }
-                    else if (line.StartsWith("exec "))
-                    {
-                        foreach (ATUcSingleSignOnMethodResult result in service.ExecuteMethodOnAllClients(new ATUcSingleSignOnMethodParam(line.Substring(5))))
-                        {
-                            Console.WriteLine($"Result {result.Result} {result.ErrorMessage}");
-                        }
-                    }
-                }
+                Console.In.ReadToEnd();
             }
             return 0;
         }

@@ -131,8 +131,6 @@ namespace CALBEREL.Atlas.Tests
 
             public string State => Lines.LastOrDefault(l => l.StartsWith("State "))?.Substring(6);
 
-            public void Send(string a_line) => m_process.StandardInput.WriteLine(a_line);
-
             public void Kill() => m_process.Kill();
 
             public void Dispose()
