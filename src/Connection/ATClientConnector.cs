@@ -286,7 +286,7 @@ namespace CALBEREL.Atlas.Connection
 
                 if (m_connectionStateInfo.ConnectionState == ATConnectionState.Connected)
                 {
-                    // Already connected: the result of the earlier open is returned and no new
+                    // Already connected: the result of the last connect is returned and no new
                     // open is started.
                     return m_lastOpenConnectionResult;
                 }
@@ -549,6 +549,8 @@ namespace CALBEREL.Atlas.Connection
                 m_connectionStateInfo.UserInfo = GetClientUserInfo();
                 m_connectionStateInfo.ServerInfo = GetServerInfo();
                 m_connectionStateInfo.WcfSessionId = GetSessionId();
+                // Kept for OpenAsync, also when the decorator's timer made the connection.
+                m_lastOpenConnectionResult = new OpenConnectionResult(a_args.State, null, a_args.AutoReconnectLater, a_args.UserCanceled);
                 // Applied on every connect (open, restart or automatic reconnect), because each
                 // gives a new channel with default timeouts.
                 if (OperationTimeout != null)

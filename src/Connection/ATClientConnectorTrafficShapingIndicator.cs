@@ -88,9 +88,9 @@ namespace CALBEREL.Atlas.Connection
                                  : ATClientConnectionConfiguration.GetKeepAliveTimeIntervall();
 
           // Sleeps in one-second steps so a cancel request is noticed within about a second. The
-          // loop starts at 1, so a 10 second wait sleeps 9 times, and a wait of one second or less
-          // polls again at once.
-          for (int i = 1; i < sleepTime.TotalSeconds; i++)
+          // loop starts at 0, so a 10 second wait sleeps 10 times, and a wait of one second or
+          // less sleeps once before the next poll.
+          for (int i = 0; i < sleepTime.TotalSeconds; i++)
           {
             // A cancel returns false, which callers cannot tell apart from the case where the
             // state could not be read.

@@ -114,8 +114,9 @@ namespace CALBEREL.Atlas.Connection
       get { return ATRegistryHelper.ReadCurrentUser<bool>(SubKey, "WasConnectedBeforeOnThisMachine", false, ATClientConnectionDefines.RegistryView); }
       set
       {
+        var oldValue = WasConnectedBeforeOnThisMachine;
         ATRegistryHelper.WriteCurrentUser(SubKey, "WasConnectedBeforeOnThisMachine", value, ATClientConnectionDefines.RegistryView);
-        if (WasConnectedBeforeOnThisMachine != value)
+        if (oldValue != value)
         {
           RaisePropertyChanged(nameof(WasConnectedBeforeOnThisMachine));
         }
@@ -127,8 +128,9 @@ namespace CALBEREL.Atlas.Connection
       get { return ATRegistryHelper.ReadCurrentUser<bool>(SubKey, "ShouldSavePassword", false, ATClientConnectionDefines.RegistryView); }
       set
       {
+        var oldValue = ShouldSavePassword;
         ATRegistryHelper.WriteCurrentUser(SubKey, "ShouldSavePassword", value, ATClientConnectionDefines.RegistryView);
-        if (ShouldSavePassword != value)
+        if (oldValue != value)
         {
           RaisePropertyChanged(nameof(ShouldSavePassword));
         }
@@ -141,8 +143,9 @@ namespace CALBEREL.Atlas.Connection
       get { return ATRegistryHelper.ReadCurrentUser<bool>(SubKey, "AutoServerDiscovery", true, ATClientConnectionDefines.RegistryView); }
       set
       {
+        var oldValue = AutoServerDiscovery;
         ATRegistryHelper.WriteCurrentUser(SubKey, "AutoServerDiscovery", value, ATClientConnectionDefines.RegistryView);
-        if (AutoServerDiscovery != value)
+        if (oldValue != value)
         {
           RaisePropertyChanged(nameof(AutoServerDiscovery));
         }
@@ -154,8 +157,9 @@ namespace CALBEREL.Atlas.Connection
       get { return ATRegistryHelper.ReadCurrentUser<bool>(SubKey, "AutoAuthentication", true, ATClientConnectionDefines.RegistryView); }
       set
       {
+        var oldValue = AutoAuthentication;
         ATRegistryHelper.WriteCurrentUser(SubKey, "AutoAuthentication", value, ATClientConnectionDefines.RegistryView);
-        if (AutoAuthentication != value)
+        if (oldValue != value)
         {
           RaisePropertyChanged(nameof(AutoAuthentication));
         }
@@ -171,9 +175,10 @@ namespace CALBEREL.Atlas.Connection
       set
       {
         AtlasCltLog.Connection.TRACE("LastUcUsername Changed: " + value);
+        var oldValue = LastUcUsername;
         ATRegistryHelper.WriteCurrentUser(SubKey, "UcUsername", value, ATClientConnectionDefines.RegistryView);
 
-        if (LastUcUsername != null && LastUcUsername.Equals(value))
+        if (oldValue != null && oldValue.Equals(value))
           return;
 
         RaisePropertyChanged("UcUsername");
@@ -189,9 +194,10 @@ namespace CALBEREL.Atlas.Connection
       set
       {
         AtlasCltLog.Connection.TRACE("LastWindowsUsername Changed: " + value);
+        var oldValue = LastWindowsUsername;
         ATRegistryHelper.WriteCurrentUser(SubKey, "WindowsUsername", value, ATClientConnectionDefines.RegistryView);
 
-        if (LastWindowsUsername != null && LastWindowsUsername.Equals(value))
+        if (oldValue != null && oldValue.Equals(value))
           return;
 
         RaisePropertyChanged("WindowsUsername");
@@ -207,8 +213,9 @@ namespace CALBEREL.Atlas.Connection
       set
       {
         AtlasCltLog.Connection.TRACE("LastWindowsDomain Changed: " + value);
+        var oldValue = LastWindowsDomain;
         ATRegistryHelper.WriteCurrentUser(SubKey, "WindowsDomain", value, ATClientConnectionDefines.RegistryView);
-        if (LastWindowsDomain != null && LastWindowsDomain.Equals(value))
+        if (oldValue != null && oldValue.Equals(value))
           return;
 
         RaisePropertyChanged("WindowsDomain");
@@ -225,8 +232,9 @@ namespace CALBEREL.Atlas.Connection
       }
       set
       {
+        var oldValue = LastLoginType;
         ATRegistryHelper.WriteCurrentUser(SubKey, "LastLoginType", value, ATClientConnectionDefines.RegistryView);
-        if (LastLoginType == value)
+        if (oldValue == value)
           return;
 
         AtlasCltLog.Connection.TRACE("LastLoginType Changed: " + value.ToString());
@@ -250,8 +258,9 @@ namespace CALBEREL.Atlas.Connection
       set
       {
         AtlasCltLog.Connection.TRACE("Language Changed: " + value);
+        var oldValue = LanguageName;
         ATRegistryHelper.WriteCurrentUser(SubKey, "Language", value, ATClientConnectionDefines.RegistryView);
-        if (LanguageName != null && LanguageName.Equals(value))
+        if (oldValue != null && oldValue.Equals(value))
           return;
 
         RaisePropertyChanged("Language");
@@ -267,9 +276,10 @@ namespace CALBEREL.Atlas.Connection
       set
       {
         AtlasCltLog.Connection.TRACE("Save ServerUri: {0}", value);
+        var oldValue = ServerUri;
         ATRegistryHelper.WriteCurrentUser(SubKey, "ServerUri", value, ATClientConnectionDefines.RegistryView);
         // Also treats null on both sides as no change.
-        if ((ServerUri != null && ServerUri.Equals(value)) || (ServerUri == null && value == null))
+        if ((oldValue != null && oldValue.Equals(value)) || (oldValue == null && value == null))
           return;
 
         RaisePropertyChanged("ServerUri");

@@ -152,9 +152,9 @@ namespace CALBEREL.Atlas.Connection
 			var userName = a_context.CurrentLoginData.UcUsername;
 			var resultButton = AskUserForData(a_context, ATConnectionDialogUiOptions.ShowGetPassword | ATConnectionDialogUiOptions.AllowAutoAuthentification | ATConnectionDialogUiOptions.AllowAutoGetServerAddress | ATConnectionDialogUiOptions.AllowAdvancedMode | ATConnectionDialogUiOptions.ShowUsernamePasswordForAutoAuthentification);
 			var newUsername = a_context.CurrentLoginData.UcUsername;
-			// The flag is true when the name is unchanged: with the same name a failed connect
-			// asks again, with a new name discovery starts over.
-			var isNewUsername = String.CompareOrdinal(userName, newUsername) == 0;
+			// The flag is true when the name changed: with the same name a failed connect asks
+			// again, with a new name discovery starts over.
+			var isNewUsername = String.CompareOrdinal(userName, newUsername) != 0;
 
 			switch (resultButton)
 			{

@@ -304,11 +304,11 @@ namespace CALBEREL.Atlas.Connection
 		{
 			var connectionDialogUiOptions = ATConnectionDialogUiOptions.ShowGetServerAddress | ATConnectionDialogUiOptions.AllowAutoAuthentification | ATConnectionDialogUiOptions.AllowAdvancedMode;
 
-			var resultButton = AskUserForData(a_context, connectionDialogUiOptions);
-
-			// Discovery for the dialog starts only after the dialog has closed, whatever button
-			// was pressed.
+			// Discovery for the dialog starts before the dialog is shown, so that it can offer
+			// the servers found.
 			StartServerDiscoverForUi(a_context);
+
+			var resultButton = AskUserForData(a_context, connectionDialogUiOptions);
 
 			switch (resultButton)
 			{

@@ -812,10 +812,13 @@ namespace CALBEREL.Atlas.Connection
                     case ATAllowedConnectionMode.Online:
                     case ATAllowedConnectionMode.ConnectionCurrentlyNotAvailable:
                         // A pending or existing connection is left alone, so an attempt is never
-                        // started twice.
-                        if (ConnectionState != ATConnectionState.Connected && ConnectionState != ATConnectionState.ConnectionPending)
+                        // started twice; a connector that was closed stays closed.
+                        lock (m_syncOpenClose)
                         {
-                            OpenConnection(false);
+                            if (m_isStarted && ConnectionState != ATConnectionState.Connected && ConnectionState != ATConnectionState.ConnectionPending)
+                            {
+                                OpenConnection(false);
+                            }
                         }
                         break;
                     case ATAllowedConnectionMode.ClientChangedToTemporaryOffline:

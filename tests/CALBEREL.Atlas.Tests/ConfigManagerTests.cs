@@ -76,6 +76,16 @@ namespace CALBEREL.Atlas.Tests
                 Assert.Equal(1, server.LoggedInSessions);
                 Assert.True(await m_config.ConnectAsync<IStandInContract>(() => new ScriptedDialog()));
                 Assert.Single(dialog.Shown);
+                // A new password alone connects again with it.
+                ATClientConnector first = m_config.Connector;
+                var newPassword = new ScriptedDialog(a_init =>
+                {
+                    ATConnectionDialogResult answer = ScriptedDialog.Connect("alice", "secret", "Internal:" + server.Address)(a_init);
+                    answer.LoginData.WindowsUsername = answer.LoginData.WindowsDomain = "";
+                    return answer;
+                });
+                Assert.True(await m_config.ConnectAsync<IStandInContract>(() => newPassword, true));
+                Assert.NotSame(first, m_config.Connector);
 
                 await m_config.DisconnectAsync();
                 Assert.False(m_config.IsConnected);

@@ -32,12 +32,15 @@ namespace CALBEREL.Atlas.Tests
                 server.Stop();
                 Assert.True(await Eventually(() => connector.State != ATConnectionState.Connected));
                 Assert.True(await Eventually(() => { lock (events) return events.Any(e => e.State == ATConnectionState.Disconnected && e.AutoReconnectLater); }));
+                Assert.NotEqual(ATConnectionState.Connected, (await connector.OpenAsync()).State);
 
                 using (server = new StandInServer(port, new Dictionary<string, string> { { "alice", "secret" } }))
                 {
                     server.Start();
                     Assert.True(await Eventually(() => connector.State == ATConnectionState.Connected, 30));
                     Assert.Equal("hi", connector.Unity.Resolve<IStandInSampleContract>().Echo("hi"));
+                    // The open that failed while the server was away is not what a later open reports.
+                    Assert.Equal(ATConnectionState.Connected, connector.OpenInstantly().State);
 
                     connector.Close();
                     server.CloseAllSessions("gone", 1);

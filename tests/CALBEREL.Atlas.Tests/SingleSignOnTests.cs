@@ -178,6 +178,23 @@ namespace CALBEREL.Atlas.Tests
                     Assert.Empty(quiet.Shown);
                     Assert.True(connector.WasConnectedBeforeOnThisMachine);
                 }
+
+                // In a new session, without a saved password, the password is asked for; a wrong one
+                // under the same name asks again.
+                StopPeer();
+                Registry.CurrentUser.DeleteSubKeyTree(SsoKey, false);
+                StoreLastLogin(server);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SsoKey))
+                {
+                    key.SetValue("AutoServerDiscovery", "True");
+                }
+                var again = new ScriptedDialog(ScriptedDialog.Connect("alice", "wrong"), ScriptedDialog.Connect("alice", "secret"));
+                using (var connector = Create(again))
+                {
+                    Assert.Equal(ATConnectionState.Connected, (await connector.OpenAsync()).State);
+                    Assert.Equal(2, again.Shown.Count);
+                    Assert.Equal(again.Shown[0].Options, again.Shown[1].Options);
+                }
             }
         }
 
@@ -233,11 +250,21 @@ namespace CALBEREL.Atlas.Tests
 
                 Registry.CurrentUser.DeleteSubKeyTree(SsoKey, false);
                 StoreLastLogin(null, false);
-                var dialog = new ScriptedDialog(ScriptedDialog.Connect("alice", "secret", "Internal:" + server.Address));
+                StoreFoundServers(server);
+                var offered = new List<string>();
+                var dialog = new ScriptedDialog(a_init =>
+                {
+                    // The search for the dialog ran while it was shown: what it found stays offered.
+                    System.Threading.Thread.Sleep(3000);
+                    Registry.CurrentUser.DeleteSubKeyTree(SsoKey + @"\Discovery");
+                    offered.AddRange(a_init.ServerDiscoveryUiSupport.FindServerAsync(false, "").Result.Select(s => s.Address));
+                    return ScriptedDialog.Connect("alice", "secret", "Internal:" + server.Address)(a_init);
+                });
                 using (var connector = Create(dialog))
                 {
                     Assert.Equal(ATConnectionState.Connected, (await connector.OpenAsync()).State);
                     Assert.True(Assert.Single(dialog.Shown).Options.HasFlag(ATConnectionDialogUiOptions.ShowGetServerAddress));
+                    Assert.Contains(server.Address.ToString(), offered);
                 }
             }
         }
@@ -280,6 +307,15 @@ namespace CALBEREL.Atlas.Tests
                     first.SwitchToOnlineOrOffline(true);
 
                     Assert.True(await Eventually(() => second.State == "Connected" && first.State == ATConnectionState.Connected, 30));
+
+                    // A connector that was closed stays closed when the shared mode goes online.
+                    first.Close();
+                    first.SwitchToOnlineOrOffline(false);
+                    Assert.True(await Eventually(() => second.State == "Disconnected"));
+                    first.SwitchToOnlineOrOffline(true);
+                    Assert.True(await Eventually(() => second.State == "Connected", 30));
+                    await Task.Delay(3000);
+                    Assert.Equal(ATConnectionState.NotConnected, first.State);
                 }
             }
         }
@@ -379,7 +415,7 @@ namespace CALBEREL.Atlas.Tests
         }
 
         [Fact]
-        public void Settings_AreSavedOnlyOverTheSameTimestamp()
+        public async Task Settings_AreSavedOnlyOverTheSameTimestamp()
         {
             var config = ATClientConnectorUcSsoConfigManager.Instance;
             string token = config.LoadLastLoginData(out ATClientLoginData login, out ATServerAddressData server);
@@ -387,7 +423,22 @@ namespace CALBEREL.Atlas.Tests
 
             login = Login("alice", "secret");
             login.SavePassword = true;
-            Assert.True(config.SaveLastLoginDataIfTimestampNotChanged(login, new ATServerAddressData("Internal:host:2230"), true, token));
+            var changed = new List<string>();
+            System.ComponentModel.PropertyChangedEventHandler handler = (s, e) => { lock (changed) changed.Add(e.PropertyName); };
+            config.PropertyChanged += handler;
+            try
+            {
+                Assert.True(config.SaveLastLoginDataIfTimestampNotChanged(login, new ATServerAddressData("Internal:host:2230"), true, token));
+                config.WasConnectedBeforeOnThisMachine = true;
+                config.LanguageName = "fr-FR";
+                // Each setting that changed is announced.
+                var names = new[] { "ShouldSavePassword", "WasConnectedBeforeOnThisMachine", "Language" };
+                Assert.True(await Eventually(() => { lock (changed) return names.All(changed.Contains); }, 5));
+            }
+            finally
+            {
+                config.PropertyChanged -= handler;
+            }
             Assert.False(config.SaveLastLoginDataIfTimestampNotChanged(Login("bob", "x"), new ATServerAddressData("Internal:other:2230"), true, token));
 
             string newToken = config.LoadLastLoginData(out login, out server);

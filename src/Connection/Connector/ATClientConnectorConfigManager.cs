@@ -614,7 +614,7 @@ namespace CALBEREL.Atlas.Connection.Connector
 			return SaveTimestamp;
 		}
 
-		/// <returns>True if any of the data have been saved.</returns>
+		/// <returns>True if any of the data, the password included, have been saved.</returns>
 		public bool SaveLastLoginData(
 			ATClientLoginData a_loginData, 
 			ATServerAddressData a_servername,
@@ -701,7 +701,7 @@ namespace CALBEREL.Atlas.Connection.Connector
 				Log.WARNING(e);
 			}
 
-			return anythingChanged;
+			return anythingChanged || a_passwordHasChanged;
 		}
         #endregion
 
@@ -839,8 +839,9 @@ namespace CALBEREL.Atlas.Connection.Connector
 							break;
 						}
 
-						// After a failure the dialog is refilled from the saved settings and shows
-						// the error.
+						// After a failure the connector is disposed, and the dialog is refilled
+						// from the saved settings and shows the error.
+						ATCSServices.SafeDispose(connector);
 						LoadLastLoginData(initData);
 						initData.ErrorMessage = result.ErrorMessage;
 					}
