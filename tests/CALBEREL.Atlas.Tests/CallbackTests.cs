@@ -119,6 +119,38 @@ namespace CALBEREL.Atlas.Tests
             void Call();
         }
 
+        public interface IOrderedCallback
+        {
+            [System.ServiceModel.OperationContract(IsOneWay = true, Name = "Ordered")]
+            [ATDynamicCallbackInvokerOperationBehavior(SyncContextName = "ordered")]
+            void Ordered();
+        }
+
+        [System.ServiceModel.ServiceContract(Namespace = "urn:calberel:test", Name = "Named", CallbackContract = typeof(IOrderedCallback))]
+        public interface IOwnNamespaceContract
+        {
+            [System.ServiceModel.OperationContract]
+            void Call();
+        }
+
+        private class OwnNamespaceService : IOwnNamespaceContract
+        {
+            public void Call() { }
+        }
+
+        [Fact]
+        public void SendOrder_KnowsTheCallbackActionOfAContractWithItsOwnNamespaceAndName()
+        {
+            var host = new System.ServiceModel.ServiceHost(typeof(OwnNamespaceService), new Uri("net.tcp://127.0.0.1:1/"));
+            host.AddServiceEndpoint(typeof(IOwnNamespaceContract), new System.ServiceModel.NetTcpBinding(), "");
+            string action = host.Description.Endpoints[0].Contract.Operations.Single(o => o.Name == "Ordered").Messages[0].Action;
+
+            new ATSendOrderNumberServiceBehaviorAttribute().ApplyDispatchBehavior(host.Description, host);
+
+            Assert.True(ATSendOrderActionToSyncContextNameLookup.TryGetSyncContextName(action, out string name), action);
+            Assert.Equal("ordered", name);
+        }
+
         [Fact]
         public void CallbackBehavior_RefusesTwoWayOperations_UnlessTold()
         {

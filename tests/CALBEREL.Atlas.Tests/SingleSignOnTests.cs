@@ -384,12 +384,40 @@ namespace CALBEREL.Atlas.Tests
                 var wrongId = Assert.Throws<FaultException<ExceptionDetail>>(() => connector.Connection.SetConnectionAllowed(lockId + 1, ATAllowedConnectionMode.Online));
                 Assert.Equal(typeof(ATUcSingleSignOnWrongIdException).FullName, wrongId.Detail.Type);
                 connector.Connection.Unlock(lockId);
+                // The mode that the peer reports is known without a handler for its change.
+                Assert.Equal(ATAllowedConnectionMode.Online, connector.Connection.GetConnectionAllowed());
+                connector.Connection.SwitchToOnlineOrOfflineMode(false);
+                Assert.True(await Eventually(() => connector.Connection.GetConnectionAllowed() == ATAllowedConnectionMode.Offline));
+                connector.Connection.SwitchToOnlineOrOfflineMode(true);
 
                 StopPeer();
 
                 Assert.True(await Eventually(() => { lock (states) return states.Contains(ATConnectionState.NotConnected); }, 45));
                 Assert.True(connector.WaitForConnected(TimeSpan.FromSeconds(60), false));
                 connector.Stop();
+            }
+
+            // A connector disposed without Stop does not start the peer again.
+            using (var disposed = new ATUcSingleSignOnConnector())
+            {
+                disposed.Start();
+                Assert.True(disposed.WaitForConnected(TimeSpan.FromSeconds(60), false));
+            }
+            StopPeer();
+            await Task.Delay(13000);
+            Assert.NotEqual(true, ATUcSingleSignOnProcessObserver.IsRunning());
+
+            // Stop ends the start's retries against a peer that does not answer.
+            string silent = Path.Combine(Path.GetTempPath(), "UcSingleSignOn");
+            File.Copy("/bin/sleep", silent, true);
+            using (Process.Start(silent, "60"))
+            using (var connector = new ATUcSingleSignOnConnector())
+            {
+                connector.Start();
+                await Task.Delay(2000);
+                var watch = Stopwatch.StartNew();
+                connector.Stop();
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), watch.Elapsed.ToString());
             }
         }
 

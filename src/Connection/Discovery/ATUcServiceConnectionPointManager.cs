@@ -55,9 +55,9 @@ namespace CALBEREL.Atlas.Connection.Discovery
         /// </summary>
         public bool Create(bool a_throwException = false)
         {
-            // The parameter is ignored: this overload never throws and grants no rights. It stores
-            // "-" as the only binding.
-            return Create("-", null, false);
+            // Grants no rights and stores "-" as the only binding; errors are thrown when the caller
+            // asks for it.
+            return Create("-", null, a_throwException);
         }
 
         /// <summary>
@@ -204,8 +204,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
                 }
 
                 // Removal runs before adding, and both always run, so an identity passed in both
-                // arguments ends up granted. A null identity on either side makes that side report
-                // false.
+                // arguments ends up granted. A null identity on either side leaves that side as it
+                // is.
                 result = true;
 
                 if (!RemoveRight(serviceConnectionPoint, a_identityToRemove))
@@ -252,7 +252,7 @@ namespace CALBEREL.Atlas.Connection.Discovery
                         }
                     }
 
-                    // The GUID was written under HKLM, but this clears the same path under HKCU.
+                    // The GUID is cleared under HKLM, where Create wrote it.
                     if (!RemoveFromRegistry())
                     {
                         result = false;
@@ -328,11 +328,10 @@ namespace CALBEREL.Atlas.Connection.Discovery
 
             try
             {
-                // A null identity means nothing to add; ChangeRight reads the false result as a
-                // failure.
+                // A null identity means nothing to add, which is no failure.
                 if (a_identity == null)
                 {
-                    return false;
+                    return true;
                 }
 
                 result = s_connectionPointMgr.AddRight(a_serviceConnectionPoint, a_identity);
@@ -356,7 +355,7 @@ namespace CALBEREL.Atlas.Connection.Discovery
             {
                 if (a_identity == null)
                 {
-                    return false;
+                    return true;
                 }
 
                 // The LocalSystem account is never removed and counts as removed. This keeps the

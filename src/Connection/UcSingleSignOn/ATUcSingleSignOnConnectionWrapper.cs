@@ -141,9 +141,8 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
 
 		public void SetConnectionState(ATConnectionState a_connectionState, string a_connectedUsername, string a_errorDescription)
 		{
-			// Stored before queueing so Initialize can replay it. The queued action reads these
-			// fields when it runs, so it sends the newest state, while the error description is
-			// the one captured with this call.
+			// Stored before queueing so Initialize can replay it. The queued action sends the
+			// state, user and error description of this call together.
 			m_connectionState = a_connectionState;
 			m_connectedUsername = a_connectedUsername;
 			// Sent through a queue so the caller never blocks and updates reach the server in
@@ -151,7 +150,7 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
 			m_queue.EnqueueAction(() =>
 			{
 				AtlasCltLog.Connection.TRACE("Start. ConnectionState: " + a_connectionState + " ConnectedUsername " + a_connectedUsername);
-				ExecuteIfIsAlive(() => { Connection.SetConnectionState(m_connectionState, m_connectedUsername, GetClientName(), a_errorDescription); }, false);
+				ExecuteIfIsAlive(() => { Connection.SetConnectionState(a_connectionState, a_connectedUsername, GetClientName(), a_errorDescription); }, false);
 			});
 		}
 
@@ -225,17 +224,16 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
 			try
 			{
 				var eventHandler = ConnectionAllowedByUserChanged;
+				m_allowedConnectionMode = a_connectionAllowedStateNew;
 
 				if (eventHandler != null)
 				{
-                    // Both the cache update and the event run on a separate queue, so they never
-                    // run inside the server's callback call. The cache is updated only when a
-                    // handler is subscribed.
+                    // The cache is updated whether or not a handler is subscribed; the event runs
+                    // on a separate queue, so it never runs inside the server's callback call.
                     m_callbackQueue.EnqueueAction(() =>
 					{
 						try
 						{
-                            m_allowedConnectionMode = a_connectionAllowedStateNew;
                             eventHandler(this, new ATIsConnectionAllowedByUserChangedEventArgs() { ConnectionAllowedStateNew = a_connectionAllowedStateNew });
 						}
 						catch (Exception e)

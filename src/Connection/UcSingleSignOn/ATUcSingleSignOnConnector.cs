@@ -123,16 +123,16 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
         }
 
         /// <summary>
-        /// Clearing m_isStarted first makes the retry and mutex-wait loops abort, but those loops
-        /// run inside DoStart's lock, so Stop can block until they notice.
+        /// m_isStarted is cleared before the lock is taken, so the retry and mutex-wait loops that
+        /// run inside DoStart's lock abort and free it.
         /// </summary>
         public void Stop()
         {
+            m_isStarted = false;
             lock (m_syncStartStop)
             {
                 try
                 {
-                    m_isStarted = false;
                     StopTimer();
                     DisconnectFromUcSingleSignOn();
                 }
@@ -147,6 +147,7 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
         {
             try
             {
+                Stop();
                 DisconnectFromUcSingleSignOn();
             }
             catch (Exception)
@@ -165,8 +166,8 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
 
         private void StopTimer()
         {
-            m_keepAliveTimer.Stop();
-            m_keepAliveTimer.Dispose();
+            m_keepAliveTimer?.Stop();
+            m_keepAliveTimer?.Dispose();
         }
 
         /// <summary>
@@ -458,7 +459,7 @@ namespace CALBEREL.Atlas.Connection.UcSingleSignOn
             }
 
             ProcessStartInfo processStartInfo = new ProcessStartInfo(path);
-            Process.Start(processStartInfo);
+            Process.Start(processStartInfo)?.Dispose();
         }
 
         private void DisconnectFromUcSingleSignOn()

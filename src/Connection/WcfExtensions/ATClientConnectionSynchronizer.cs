@@ -20,7 +20,7 @@ namespace CALBEREL.Atlas.Connection.WcfExtensions
         public override void Post(SendOrPostCallback a_method, object a_state)
         {
             var newWorkItem = new WorkItem(a_method, a_state);
-            Action runMethod = () => { ExecuteMethod(newWorkItem); };
+            Action runMethod = () => { ExecuteMethod(newWorkItem); newWorkItem.AsyncWaitHandle.Dispose(); };
             m_taskQueue.EnqueueAction(runMethod);
         }
 
@@ -40,6 +40,7 @@ namespace CALBEREL.Atlas.Connection.WcfExtensions
             // Blocks until the work item has run. CallBack sets the handle in finally, so an
             // exception in the callback cannot leave this waiting forever.
             newWorkItem.AsyncWaitHandle.WaitOne();
+            newWorkItem.AsyncWaitHandle.Dispose();
         }
 
         private void ExecuteMethod(object a_state)
@@ -94,8 +95,9 @@ namespace CALBEREL.Atlas.Connection.WcfExtensions
                 {
                     m_method(m_state);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    AtlasCltLog.Connection.WARNING(ex);
                 }
                 finally
                 {

@@ -213,13 +213,18 @@ namespace CALBEREL.Atlas.Connection.WcfExtensions
             Type interfaceType;
             if (a_dictCallbackToContract.TryGetValue(a_callbackContractType, out interfaceType))
             {
-                var stringBuilder = new StringBuilder(a_serviceNamespace);
-                if (!a_serviceNamespace.EndsWith("/"))
+                // As WCF builds the action: from the namespace and name of the contract that
+                // declares the callback, where it sets them.
+                var contract = interfaceType.GetCustomAttribute<ServiceContractAttribute>(false);
+                string contractNamespace = contract?.Namespace ?? a_serviceNamespace;
+                string contractName = contract?.Name ?? interfaceType.Name;
+                var stringBuilder = new StringBuilder(contractNamespace);
+                if (!contractNamespace.EndsWith("/"))
                 {
                     stringBuilder.Append('/');
                 }
-                stringBuilder.Append(interfaceType.Name);
-                if (!interfaceType.Name.EndsWith("/"))
+                stringBuilder.Append(contractName);
+                if (!contractName.EndsWith("/"))
                 {
                     stringBuilder.Append('/');
                 }
