@@ -56,9 +56,11 @@ namespace CALBEREL.Atlas.Collection
         public void Insert(int a_index, T a_item)
         {
             // Removing first keeps each item at most once; with a full list of 3, inserting an
-            // existing item leaves 3, a new one briefly makes 4 and the last is dropped.
+            // existing item leaves 3, a new one briefly makes 4 and the last is dropped. An item
+            // removed before a_index moves the ones after it up by one.
+            int oldIndex = m_list.IndexOf(a_item);
             m_list.Remove(a_item);
-            m_list.Insert(a_index, a_item);
+            m_list.Insert(oldIndex >= 0 && oldIndex < a_index ? a_index - 1 : a_index, a_item);
             CheckMaxCount();
         }
 

@@ -294,12 +294,11 @@ namespace CALBEREL.Atlas.Net
                     IPHostEntry info = Dns.GetHostEntry(hostNameOrAddress);
 
                     checkedArg = null;
-                    // Only IPv4 results from resolving the name are used, and the last one in the
-                    // list wins. A name that resolves only to IPv6 ends up with no address, even
-                    // when IPv6 is accepted.
+                    // The last IPv4 result from resolving the name wins; a name that resolves only
+                    // to IPv6 gives its first IPv6 address when IPv6 is accepted.
                     foreach (IPAddress ip in info.AddressList)
                     {
-                        if (ip.AddressFamily == AddressFamily.InterNetwork)
+                        if (ip.AddressFamily == AddressFamily.InterNetwork || (checkedArg == null && ip.AddressFamily == AddressFamily.InterNetworkV6 && a_acceptIPV6Address))
                         {
                             checkedArg = ip;
                         }
@@ -358,9 +357,8 @@ namespace CALBEREL.Atlas.Net
 
                         foreach (IPAddress localIP in localIPs)
                         {
-                            // Only IPv4 local addresses can match, so an accepted IPv6 address
-                            // that is neither "any" nor loopback is never found.
-                            if ((localIP.AddressFamily == AddressFamily.InterNetwork) && (localIP.Equals(checkedArg)))
+                            // An accepted IPv6 address is found among the local IPv6 addresses.
+                            if (localIP.Equals(checkedArg))
                             {
                                 found = true;
                                 break;

@@ -230,7 +230,7 @@ namespace CALBEREL.Atlas.ScheduleCollection
                         addYears = end.Year + (DateTime.Now.Year - end.Year) + diffYears;
 
                         // check, if date is in past by month and day
-                        DateTime newEnd = new DateTime(addYears, end.Month, end.Day, end.Hour, end.Minute, end.Second);
+                        DateTime newEnd = end.AddYears(addYears - end.Year);
                         if (newEnd < DateTime.Now)
                         {
                             year++;
@@ -242,7 +242,7 @@ namespace CALBEREL.Atlas.ScheduleCollection
                         year = start.Year + (DateTime.Now.Year - start.Year);
 
                         // check, if date is in past by month and day
-                        DateTime newStart = new DateTime(year, start.Month, start.Day);
+                        DateTime newStart = start.Date.AddYears(year - start.Year);
                         if (newStart < DateTime.Today)
                         {
                             year++;
@@ -251,11 +251,11 @@ namespace CALBEREL.Atlas.ScheduleCollection
                 }
 
                 // Rebuilding the date keeps the time only to the second and sets Kind to
-                // Unspecified.
-                start = new DateTime(year, start.Month, start.Day, start.Hour, start.Minute, start.Second);
+                // Unspecified; AddYears turns February 29 into February 28 outside leap years.
+                start = new DateTime(start.Year, start.Month, start.Day, start.Hour, start.Minute, start.Second).AddYears(year - start.Year);
                 if (end != DateTime.MinValue)
                 {
-                    end = new DateTime(addYears, end.Month, end.Day, end.Hour, end.Minute, end.Second);
+                    end = new DateTime(end.Year, end.Month, end.Day, end.Hour, end.Minute, end.Second).AddYears(addYears - end.Year);
                 }
 
                 _exclusions.Add(new ATScheduledExclusionImpl(id, name, description, annual, start, end));
@@ -326,8 +326,8 @@ namespace CALBEREL.Atlas.ScheduleCollection
                     scheduledExclusions.Add(new ATScheduledExclusion(exclusion.ID, exclusion.Name, exclusion.Description, exclusion.Annual, exclusion.Start, exclusion.End));
                 }
 
-                // Built as local time and then converted to UTC; _timeZoneInfo is not used here.
-                ATScheduledWeek scheduledWeek = new ATScheduledWeek(scheduledDays, scheduledExclusions, false, TimeZoneInfo.Local);
+                // Built in the config's time zone and then converted to UTC.
+                ATScheduledWeek scheduledWeek = new ATScheduledWeek(scheduledDays, scheduledExclusions, false, _timeZoneInfo);
                 return scheduledWeek.ConvertToTimeZoneInfo(TimeZoneInfo.Utc);
             }
             catch (Exception ex)
@@ -620,8 +620,9 @@ namespace CALBEREL.Atlas.ScheduleCollection
                         // exclusion for minutes
                         else
                         {
-                            // Short exclusions are moved one year further than the others.
-                            e.Update(e.Name, e.Description, e.Annual, e.Start.AddYears(future + 1), e.End.AddYears(future + 1));
+                            // Short exclusions go on to next year when this year's date has passed too.
+                            int years = e.Start.AddYears(future).Date < now.Date ? future + 1 : future;
+                            e.Update(e.Name, e.Description, e.Annual, e.Start.AddYears(years), e.End.AddYears(years));
                         }
                     }
                 }

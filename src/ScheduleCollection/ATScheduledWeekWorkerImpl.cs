@@ -22,8 +22,8 @@ namespace CALBEREL.Atlas.ScheduleCollection
         }
 
         /// <summary>
-        /// Exclusions are keyed by the calendar date of their start, so two exclusions starting on
-        /// the same day make SortedList.Add throw ArgumentException.
+        /// Exclusions are keyed by their start, so two exclusions on the same day, such as a morning
+        /// and an afternoon closure, are both kept.
         /// </summary>
         public ATScheduledWeekWorkerImpl(List<ATScheduledDaysImpl> days, List<ATScheduledExclusionImpl> exclusions, object optionalSender, IATLog logger, string workerName)
         {
@@ -37,7 +37,7 @@ namespace CALBEREL.Atlas.ScheduleCollection
             {
                 foreach (var exclusion in exclusions)
                 {
-                    _exclusions.Add(exclusion.Start.Date, exclusion);
+                    _exclusions.Add(exclusion.Start, exclusion);
                 }
             }
             // The worker name is set after the log, so the ArgumentNullException for a null name

@@ -22,10 +22,11 @@ namespace CALBEREL.Atlas.StunTurn
             // Verify is given a_logger, which may be null; logger is then used directly in every
             // path, including inside the task lambda.
             IATLog logger = ATLogVerifier.Verify(a_logger);
+            Socket socket = null;
             try
             {
                 // Only IPv4 UDP is bound here. Port 0 lets the OS pick a free ephemeral port.
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.Bind(new IPEndPoint(IPAddress.Any, 0));
                 // If socket creation or binding throws, the outer catch returns a completed task,
                 // so callers always get a Task and never an exception from this call.
@@ -76,10 +77,16 @@ namespace CALBEREL.Atlas.StunTurn
                         logger.WARNING(exQueryAsync);
                         return new ATStunTurnMessage(exQueryAsync.Message);
                     }
+                    finally
+                    {
+                        // The socket is this overload's own, so it is closed with the query.
+                        socket.Close();
+                    }
                 }));
             }
             catch (Exception exOuter)
             {
+                socket?.Close();
                 logger.WARNING(exOuter);
                 return  Task.FromResult<ATStunTurnMessage>(new ATStunResult(exOuter.Message));
             }

@@ -136,6 +136,9 @@ namespace CALBEREL.Atlas.Tests
 
             var closed = Guid.NewGuid();
             config.AddExclusion(closed, "Closed today", null, false, DateTime.Today, DateTime.MinValue);
+            // A morning and an afternoon closure on the same day.
+            config.AddExclusion(Guid.NewGuid(), "Morning", null, false, new DateTime(2999, 5, 1, 8, 0, 0), new DateTime(2999, 5, 1, 10, 0, 0));
+            config.AddExclusion(Guid.NewGuid(), "Afternoon", null, false, new DateTime(2999, 5, 1, 14, 0, 0), new DateTime(2999, 5, 1, 16, 0, 0));
             var sender = new object();
             worker = config.CreateWorker(sender, "test");
             var changed = new TaskCompletionSource<ATScheduledTimeChangedEventArgs>();
@@ -195,12 +198,14 @@ namespace CALBEREL.Atlas.Tests
             config.AddDays(ATScheduledDaysOfWeek.Monday | ATScheduledDaysOfWeek.Tuesday, Times(11, 13));
             var id = Guid.NewGuid();
             config.AddExclusion(id, "Holiday", null, false, new DateTime(2999, 5, 1, 12, 0, 0), DateTime.MinValue);
+            // The times are the config's, in its time zone.
+            config.SetTimeZone(TimeZoneInfo.CreateCustomTimeZone("plus2", TimeSpan.FromHours(2), "plus2", "plus2"));
 
             var week = config.GetOldObjForClientCompability();
 
             var days = Assert.Single(week.Days);
             Assert.Equal(ATDaysOfWeek.Monday | ATDaysOfWeek.Tuesday, days.Days);
-            Assert.Equal(TimeZoneInfo.ConvertTime(Day.AddHours(11), TimeZoneInfo.Local, TimeZoneInfo.Utc), days.Times[0].Start);
+            Assert.Equal(Day.AddHours(9), days.Times[0].Start);
             Assert.Equal(id, Assert.Single(week.Exclusions).ID);
             Assert.Null(ATScheduledWeekConfigFactory.GetAnInstance().GetOldObjForClientCompability().Days);
 

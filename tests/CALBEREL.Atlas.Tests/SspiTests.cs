@@ -124,6 +124,8 @@ namespace CALBEREL.Atlas.Tests
             credential.AcquireCredentialsHandle(null, ATSSPIPackage.QueryPackage(ATSSPIPackage.PackageTypes.NTLM), ATSSPICredentialsHandle.CredentialUse.Inbound);
 
             var server = new ATSSPIServerSecurityContext(credential);
+            // Before the handshake there is no package to name.
+            Assert.Throws<ATSSPIException>(() => server.PackageName);
             Assert.Throws<ATSSPIException>(() => server.AcceptSecurityContext(0, Encoding.ASCII.GetBytes("not a token")));
 
             using (var client = new GssClient($"{NtlmUserFixture.Domain}\\{NtlmUserFixture.User}", "wrong", GssClient.Ntlmssp))
@@ -171,6 +173,32 @@ namespace CALBEREL.Atlas.Tests
                 signature = client.Sign(message);
                 var altered = Assert.Throws<ATSSPIException>(() => server.VerifyMessage(ref tampered, ref signature));
                 Assert.Equal(SEC_E_MESSAGE_ALTERED, altered.ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void Buffers_KeepTheirPinnedEntryInStepWithTheirMemory()
+        {
+            using (var buffer = new ATSSPISecurityBuffer(2, 4))
+            using (var description = new ATSSPISecurityBufferDescription())
+            {
+                description.AddBuffer(buffer);
+                // The descriptor's array pointer and the entry's buffer pointer both follow two
+                // 32-bit fields.
+                IntPtr entry = Marshal.ReadIntPtr(description.Pin(), 8);
+
+                buffer.Length = 0;
+                Assert.Equal(IntPtr.Zero, Marshal.ReadIntPtr(entry, 8));
+                buffer.Buffer = new byte[] { 1, 2, 3 };
+                Assert.NotEqual(IntPtr.Zero, Marshal.ReadIntPtr(entry, 8));
+
+                description.Unpin();
+                Assert.Equal(new byte[] { 1, 2, 3 }, buffer.Buffer);
+
+                // A description disposed while pinned has nothing left to unpin or free.
+                description.Pin();
+                description.Dispose();
+                description.Unpin();
             }
         }
 

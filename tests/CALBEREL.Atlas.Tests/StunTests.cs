@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -46,9 +47,12 @@ namespace CALBEREL.Atlas.Tests
                 Assert.Equal(new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)socket.LocalEndPoint).Port), result.PublicEndPoint);
             }
 
+            int udpSockets = File.ReadAllLines("/proc/net/udp").Length;
             var byUri = Assert.IsType<ATStunResult>(await ATStunServices.QueryAsync(new ATUri($"stun:localhost:{StunServerFixture.Port}")));
             Assert.Equal(ATStunNetType.OpenInternet, byUri.NetType);
             Assert.Equal(IPAddress.Loopback, byUri.PublicEndPoint.Address);
+            // The query's own socket is closed with it.
+            Assert.Equal(udpSockets, File.ReadAllLines("/proc/net/udp").Length);
         }
 
         [Fact]

@@ -282,7 +282,7 @@ namespace CALBEREL.Atlas.Remoting.SSPI
 				if (this.Pinned)
 				{
 					IntPtr check = Marshal.ReadIntPtr(m_arrayBase, m_arrayElementOffset + OFFSET_PTR);
-					if (check != m_buffer)
+					if (check != value)
 					{
 						Marshal.WriteIntPtr(m_arrayBase, m_arrayElementOffset + OFFSET_PTR, value);
 					}

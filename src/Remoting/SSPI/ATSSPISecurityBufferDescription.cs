@@ -123,6 +123,7 @@ namespace CALBEREL.Atlas.Remoting.SSPI
 			if (m_secBufDesc != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(m_secBufDesc);
+				m_secBufDesc = IntPtr.Zero;
 			}
 			m_disposed = true;
 		}

@@ -775,6 +775,7 @@ namespace CALBEREL.Atlas.Remoting.SSPI
                 try
                 {
                     uint ret = ATSecur32.QueryContextAttributes(ref m_context, ATSecur32.SECPKG_ATTR_PACKAGE_INFO, l_ptRes);
+                    if (ATSecur32.IsError(ret)) { throw new ATSSPIException(ret); }
                     ATSecur32.SecPkgContext_PackageInfo result = (ATSecur32.SecPkgContext_PackageInfo)Marshal.PtrToStructure(l_ptRes, typeof(ATSecur32.SecPkgContext_PackageInfo));
                     ATSecur32.SecPkgInfo l_packageInformation = (ATSecur32.SecPkgInfo)Marshal.PtrToStructure(result.PackageInfo, typeof(ATSecur32.SecPkgInfo));
                     // Freed only after the package info has been marshalled into
