@@ -168,19 +168,19 @@ namespace CALBEREL.Atlas.Connection
         {
             get
             {
-                ATClientConnectorInfoFlags atClientConnectorInfoFlags = ATClientConnectorInfoFlags.None;
+                ATClientConnectorInfoFlags infoFlags = ATClientConnectorInfoFlags.None;
                 ConnectorAuthentication<TContract> connectorAuthentication = m_clientConnector;
                 if (connectorAuthentication != null)
                 {
-                    ATServerAddressData atserverAddressData;
-                    ATClientLoginData atclientLoginData;
-                    connectorAuthentication.GetConnectionData(out atserverAddressData, out atclientLoginData);
-                    if (atserverAddressData != null && atserverAddressData.AutoServerDiscovery)
+                    ATServerAddressData serverAddressData;
+                    ATClientLoginData loginData;
+                    connectorAuthentication.GetConnectionData(out serverAddressData, out loginData);
+                    if (serverAddressData != null && serverAddressData.AutoServerDiscovery)
                     {
-                        atClientConnectorInfoFlags |= ATClientConnectorInfoFlags.UseAutoDiscoveredServer;
+                        infoFlags |= ATClientConnectorInfoFlags.UseAutoDiscoveredServer;
                     }
                 }
-                return atClientConnectorInfoFlags;
+                return infoFlags;
             }
         }
 
@@ -342,8 +342,7 @@ namespace CALBEREL.Atlas.Connection
             }
             // The shared single sign-on channel must be up before the shared mode can be read.
             // After two minutes without it, this throws instead of returning a result.
-            bool flag = m_ucSingleSignOnConnector.WaitForConnected(TimeSpan.FromMinutes(2.0), true);
-            if (!flag)
+            if (!m_ucSingleSignOnConnector.WaitForConnected(TimeSpan.FromMinutes(2.0), true))
             {
                 throw new ATConnectionException(ResX.Ids_ConnectionNoAccessToUcSsoObj, null);
             }
@@ -368,10 +367,10 @@ namespace CALBEREL.Atlas.Connection
                 // The lock id is shared by all local apps. A value of zero or less means no lock
                 // was granted. The finally block releases every nonzero id, including a negative
                 // one.
-                int num = WaitForSingleSignOnLock();
+                int lockId = WaitForSingleSignOnLock();
                 try
                 {
-                    if (num <= 0)
+                    if (lockId <= 0)
                     {
                         AtlasCltLog.Connection.WARNING("UcSingleSignOn Lock kann nicht angefordert werden.");
                         throw new ATConnectionException(ResX.Ids_ConnectionNoAccessToUcSsoObj, null);
@@ -381,18 +380,17 @@ namespace CALBEREL.Atlas.Connection
                     {
                         connectionAllowed
                     });
-                    ATAllowedConnectionMode atAllowedConnectionMode = connectionAllowed;
-                    if (atAllowedConnectionMode == ATAllowedConnectionMode.ClientChangedToTemporaryOffline || atAllowedConnectionMode == ATAllowedConnectionMode.Offline)
+                    if (connectionAllowed == ATAllowedConnectionMode.ClientChangedToTemporaryOffline || connectionAllowed == ATAllowedConnectionMode.Offline)
                     {
                         result = new OpenConnectionResult(ATConnectionState.NotConnected, new ATConnectionException(ResX.Ids_ConnectionUserChangedToOfflineModeObj, null), false, false);
                     }
-                    else if (atAllowedConnectionMode != ATAllowedConnectionMode.ConnectionCurrentlyNotAvailable)
+                    else if (connectionAllowed != ATAllowedConnectionMode.ConnectionCurrentlyNotAvailable)
                     {
-                        result = DoOpenConnection(num);
+                        result = DoOpenConnection(lockId);
                     }
                     else
                     {
-                        long timeOfLastConnectionTryInSeconds = SingleSignOn.GetTimeOfLastConnectionTryInSeconds(num);
+                        long timeOfLastConnectionTryInSeconds = SingleSignOn.GetTimeOfLastConnectionTryInSeconds(lockId);
                         // Retry only when the last recorded attempt is older than the keep-alive
                         // minimum, or when the caller asked to skip the wait. The
                         // non-short-circuit | evaluates both operands, so the call on the left
@@ -400,15 +398,15 @@ namespace CALBEREL.Atlas.Connection
                         // minimum skips the attempt, and the result stays NotConnected.
                         if (timeOfLastConnectionTryInSeconds > ATClientConnectionConfiguration.GetKeepAliveTimerIntervalMinInSec() | a_ignoreWaitTimeBetweenConnectionRetries)
                         {
-                            result = DoOpenConnection(num);
+                            result = DoOpenConnection(lockId);
                         }
                     }
                     // The mode is read again after connecting because another app or the user may
                     // have switched to offline while the attempt ran. A session that connected in
                     // that window is closed again, so it never stays online against the shared
                     // setting.
-                    ATAllowedConnectionMode connectionAllowed2 = SingleSignOn.GetConnectionAllowed();
-                    if (result != null && result.State == ATConnectionState.Connected && (connectionAllowed2 == ATAllowedConnectionMode.ClientChangedToTemporaryOffline || connectionAllowed2 == ATAllowedConnectionMode.Offline))
+                    ATAllowedConnectionMode connectionAllowedAfterOpen = SingleSignOn.GetConnectionAllowed();
+                    if (result != null && result.State == ATConnectionState.Connected && (connectionAllowedAfterOpen == ATAllowedConnectionMode.ClientChangedToTemporaryOffline || connectionAllowedAfterOpen == ATAllowedConnectionMode.Offline))
                     {
                         result.State = ATConnectionState.NotConnected;
                         result.InternalException = new ATConnectionException(ResX.Ids_ConnectionUserChangedToOfflineModeObj, null);
@@ -436,11 +434,11 @@ namespace CALBEREL.Atlas.Connection
                     });
                     // Only ids from a granted lock are released. A failed release is logged, so
                     // the computed result is still returned.
-                    if (num != 0)
+                    if (lockId != 0)
                     {
                         try
                         {
-                            SingleSignOn.Unlock(num);
+                            SingleSignOn.Unlock(lockId);
                         }
                         catch (Exception ex)
                         {
@@ -462,16 +460,16 @@ namespace CALBEREL.Atlas.Connection
         private OpenConnectionResult DoOpenConnection(int a_lockId)
         {
             ATUcSsoSessionStateFlags sessionFlags = SingleSignOn.GetSessionFlags(a_lockId);
-            ATClientConnectingUcSsoResult atClientConnectingUcSsoResult;
+            ATClientConnectingUcSsoResult connectingResult;
             ATConnectionState newConnectionState;
-            bool flag = false;
+            bool userCanceled = false;
             Exception disconnectReason = null;
             // The loop repeats only on RequireDisconnectAndReconnect, which means the saved login
             // changed underneath this attempt. Any other result ends it after a single pass.
             do
             {
-                atClientConnectingUcSsoResult = HandleOpenConnection(sessionFlags);
-                switch (atClientConnectingUcSsoResult)
+                connectingResult = HandleOpenConnection(sessionFlags);
+                switch (connectingResult)
                 {
                     case ATClientConnectingUcSsoResult.Connected:
                         newConnectionState = ATConnectionState.Connected;
@@ -479,7 +477,7 @@ namespace CALBEREL.Atlas.Connection
                         // result ends the loop.
                         continue;
                     case ATClientConnectingUcSsoResult.UserCanceled:
-                        flag = true;
+                        userCanceled = true;
                         disconnectReason = new ATConnectionException(ResX.Ids_ConnectionUserCanceledConnectionObj, null);
                         newConnectionState = ATConnectionState.NotConnected;
                         // A user cancel marks the shared mode as temporarily offline, so the other
@@ -495,9 +493,8 @@ namespace CALBEREL.Atlas.Connection
                 newConnectionState = ATConnectionState.NotConnected;
                 SetConnectionAllowedState(a_lockId, ATAllowedConnectionMode.ConnectionCurrentlyNotAvailable);
             }
-            while (atClientConnectingUcSsoResult == ATClientConnectingUcSsoResult.RequireDisconnectAndReconnect);
-            OpenConnectionResult result = new OpenConnectionResult(newConnectionState, disconnectReason, false, flag);
-            return result;
+            while (connectingResult == ATClientConnectingUcSsoResult.RequireDisconnectAndReconnect);
+            return new OpenConnectionResult(newConnectionState, disconnectReason, false, userCanceled);
         }
 
         private ATClientConnectingUcSsoResult HandleOpenConnection(ATUcSsoSessionStateFlags a_ucssoFlags)
@@ -505,18 +502,18 @@ namespace CALBEREL.Atlas.Connection
             // The returned text is a timestamp token of the stored login. The saves below succeed
             // only if the stored data still carry this token, so a newer login saved by another
             // app is not overwritten.
-            string text = ATClientConnectorUcSsoConfigManager.Instance.LoadLastLoginData(out ATClientLoginData atclientLoginData, out ATServerAddressData atserverAddressData, true);
+            string loginDataTimestamp = ATClientConnectorUcSsoConfigManager.Instance.LoadLastLoginData(out ATClientLoginData loginData, out ATServerAddressData serverAddressData, true);
             AtlasCltLog.Connection.TRACE("Loading Connection data: LoginData: {0} ServerData: {1}", new object[]
             {
-                atclientLoginData,
-                atserverAddressData
+                loginData,
+                serverAddressData
             });
             this.m_connectingHandler = new ATClientConnectorUcSsoConnecting<TContract>(this.m_serverDiscoveryService, this.m_connectionDialogHandler, this.m_serverInfoCache, this.m_serverCheck);
             ATClientConnectingUcSsoResult result;
             using (this.m_connectingHandler)
             {
-                ATClientConnectingUcSsoResult atclientConnectingUcSsoResult = m_connectingHandler.OpenConnection(atclientLoginData, atserverAddressData, a_ucssoFlags);
-                if (atclientConnectingUcSsoResult == ATClientConnectingUcSsoResult.Connected)
+                ATClientConnectingUcSsoResult connectingResult = m_connectingHandler.OpenConnection(loginData, serverAddressData, a_ucssoFlags);
+                if (connectingResult == ATClientConnectingUcSsoResult.Connected)
                 {
                     // The server and login are stored as explicit values, so the next start reuses
                     // them instead of discovering or authenticating automatically again.
@@ -527,45 +524,44 @@ namespace CALBEREL.Atlas.Connection
                     }
                     // The data are saved before the server connection opens. If another app saved
                     // meanwhile, the caller restarts from the newer data.
-                    bool flag = ATClientConnectorUcSsoConfigManager.Instance.SaveLastLoginDataIfTimestampNotChanged(this.m_connectingHandler.CurrentLoginData, this.m_connectingHandler.CurrentServerData, true, text);
-                    if (!flag)
+                    bool isSaved = ATClientConnectorUcSsoConfigManager.Instance.SaveLastLoginDataIfTimestampNotChanged(this.m_connectingHandler.CurrentLoginData, this.m_connectingHandler.CurrentServerData, true, loginDataTimestamp);
+                    if (!isSaved)
                     {
                         return ATClientConnectingUcSsoResult.RequireDisconnectAndReconnect;
                     }
                     OpenConnectionResult openConnectionResult = this.OpenConnectionToServer(this.m_connectingHandler.CurrentLoginData, this.m_connectingHandler.CurrentServerData);
                     this.ClientLoginData = this.m_connectingHandler.CurrentLoginData.Clone();
                     this.m_serverLoginData = this.m_connectingHandler.CurrentServerData.Clone();
-                    ATConnectionState state = openConnectionResult.State;
-                    if (state != ATConnectionState.Connected)
+                    if (openConnectionResult.State != ATConnectionState.Connected)
                     {
-                        atclientConnectingUcSsoResult = ATClientConnectingUcSsoResult.NotConnected;
+                        connectingResult = ATClientConnectingUcSsoResult.NotConnected;
                         this.m_lastConnectionError = openConnectionResult.InternalException;
                     }
                     else
                     {
                         // The out values are not used afterwards. Only the save below depends on
                         // the stored timestamp still matching the token.
-                        text = ATClientConnectorUcSsoConfigManager.Instance.LoadLastLoginData(out atclientLoginData, out atserverAddressData, true);
+                        loginDataTimestamp = ATClientConnectorUcSsoConfigManager.Instance.LoadLastLoginData(out loginData, out serverAddressData, true);
                         // The UC user name comes from the server's logged-in user info, so the
                         // saved login holds the name the server reports.
                         this.ClientLoginData.UcUsername = this.m_clientConnector.LoggedInUserInfo.UcUsername;
-                        flag = ATClientConnectorUcSsoConfigManager.Instance.SaveLastLoginDataIfTimestampNotChanged(this.ClientLoginData, this.m_serverLoginData, true, text);
-                        if (!flag)
+                        isSaved = ATClientConnectorUcSsoConfigManager.Instance.SaveLastLoginDataIfTimestampNotChanged(this.ClientLoginData, this.m_serverLoginData, true, loginDataTimestamp);
+                        if (!isSaved)
                         {
                             // Another app changed the stored login after this connect, so this
                             // session is dropped and the caller reconnects with the newer data.
                             this.DisconnectFromServer(string.Empty, false);
                             return ATClientConnectingUcSsoResult.RequireDisconnectAndReconnect;
                         }
-                        atclientConnectingUcSsoResult = ATClientConnectingUcSsoResult.Connected;
+                        connectingResult = ATClientConnectingUcSsoResult.Connected;
                     }
                 }
-                else if (atclientConnectingUcSsoResult == ATClientConnectingUcSsoResult.NotConnected)
+                else if (connectingResult == ATClientConnectingUcSsoResult.NotConnected)
                 {
                     this.WaitTimeBeforeReconnectInSeconds = this.m_connectingHandler.WaitTimeBeforeReconnectInSeconds;
                     this.m_lastConnectionError = this.m_connectingHandler.LastException;
                 }
-                result = atclientConnectingUcSsoResult;
+                result = connectingResult;
             }
             // The handler is cleared after disposal, so Close cannot cancel a handler that has
             // already been disposed.
@@ -656,15 +652,15 @@ namespace CALBEREL.Atlas.Connection
                     return;
                 }
             }
-            int num = 0;
+            int lockId = 0;
             try
             {
-                num = WaitForSingleSignOnLock();
-                if (num > 0)
+                lockId = WaitForSingleSignOnLock();
+                if (lockId > 0)
                 {
                     if (a_args != null && a_args.ClosedByFault)
                     {
-                        SingleSignOn.SetConnectionAllowed(num, ATAllowedConnectionMode.ConnectionCurrentlyNotAvailable);
+                        SingleSignOn.SetConnectionAllowed(lockId, ATAllowedConnectionMode.ConnectionCurrentlyNotAvailable);
                     }
                 }
             }
@@ -678,9 +674,9 @@ namespace CALBEREL.Atlas.Connection
                 {
                     // Here zero is also passed to Unlock, unlike in OpenConnection, which skips
                     // it.
-                    if (SingleSignOn != null && num >= 0)
+                    if (SingleSignOn != null && lockId >= 0)
                     {
-                        SingleSignOn.Unlock(num);
+                        SingleSignOn.Unlock(lockId);
                     }
                 }
                 catch (Exception ex)
