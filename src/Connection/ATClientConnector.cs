@@ -680,9 +680,8 @@ namespace CALBEREL.Atlas.Connection
             {
                 AtlasCltLog.Connection.TRACE("ServerInfoStateFlags wurden geändert. Neue Flags: {0}", a_serverInfoStateFlags);
 
-                // Assumes ConnectorInfo holds ATClientConnectorInfoFlags. A failing cast is caught
-                // and logged.
-                if (!a_serverInfoStateFlags.HasFlag(ATServerInfoStateFlags.IsActive) && ((ATClientConnectorInfoFlags)(m_connectorBase.ConnectorInfo)).HasFlag(ATClientConnectorInfoFlags.UseAutoDiscoveredServer))
+                if (!a_serverInfoStateFlags.HasFlag(ATServerInfoStateFlags.IsActive) && m_connectorBase.ConnectorInfo.HasFlag(ATClientConnectorInfoFlags.UseAutoDiscoveredServer))
+
                 {
                     AtlasCltLog.Connection.TRACE("Verbindung wird beendet, da eine automatische Anmeldung beim Server nicht mehr möglich ist.", a_serverInfoStateFlags);
                     m_connectorBase.Close();
@@ -820,7 +819,7 @@ namespace CALBEREL.Atlas.Connection
         /// <param name="a_maxVersion"></param>
         /// <param name="a_serverPort"></param>
         /// <returns></returns>
-        public static ATClientConnector CreateWithCustomLogin<TContract>(string a_serverHost = "localhost", string a_user = "admin", string a_password = "admin", bool a_commandLineOverwrite = true, bool a_automaticReconnect = true, ATClientVersionInfo a_minVersion = ATClientVersionInfo.Version_7, ATClientVersionInfo a_maxVersion = ATClientVersionInfo.Version_94, int a_serverPort = 2230) where TContract : class, IATServiceBaseContract
+        public static ATClientConnector CreateWithCustomLogin<TContract>(string a_serverHost = "localhost", string a_user = "admin", string a_password = "admin", bool a_commandLineOverwrite = true, bool a_automaticReconnect = true, ATClientVersionInfo a_minVersion = ATClientVersionInfo.Version_7, ATClientVersionInfo a_maxVersion = ATClientVersionInfo.Version_94, int a_serverPort = ATServerAddressHelper.DefaultPort) where TContract : class, IATServiceBaseContract
         {
             return CreateWithCustomLogin(typeof(TContract), a_serverHost, a_user, a_password, a_commandLineOverwrite, a_automaticReconnect, a_minVersion, a_maxVersion, a_serverPort);
         }
@@ -838,7 +837,7 @@ namespace CALBEREL.Atlas.Connection
         /// <param name="a_serverPort"></param>
         /// <param name="a_ignoreTrafficShaping"></param>
         /// <returns></returns>
-        public static ATClientConnector CreateWithCustomLogin(Type a_contractType, string a_serverHost = "localhost", string a_user = "admin", string a_password = "admin", bool a_commandLineOverwrite = true, bool a_automaticReconnect = true, ATClientVersionInfo a_minVersion = ATClientVersionInfo.Version_7, ATClientVersionInfo a_maxVersion = ATClientVersionInfo.Version_94, int a_serverPort = 2230, bool a_ignoreTrafficShaping = false)
+        public static ATClientConnector CreateWithCustomLogin(Type a_contractType, string a_serverHost = "localhost", string a_user = "admin", string a_password = "admin", bool a_commandLineOverwrite = true, bool a_automaticReconnect = true, ATClientVersionInfo a_minVersion = ATClientVersionInfo.Version_7, ATClientVersionInfo a_maxVersion = ATClientVersionInfo.Version_94, int a_serverPort = ATServerAddressHelper.DefaultPort, bool a_ignoreTrafficShaping = false)
         {
             var param = new ATClientConnectorWithCustomLoginParam(a_contractType)
             {
@@ -869,7 +868,7 @@ namespace CALBEREL.Atlas.Connection
             Func<object> unityContextInitializer = () =>
             {
                 unity.SetToCallContext();
-                return (object)(true);
+                return true;
             };
             Action<object> unityContextFinalizer = (a_t) =>
             {
@@ -983,7 +982,7 @@ namespace CALBEREL.Atlas.Connection
             Func<object> unityContextInitializer = () =>
             {
                 unity.SetToCallContext();
-                return (object)(true);
+                return true;
             };
             Action<object> unityContextFinalizer = (a_t) =>
             {

@@ -459,7 +459,7 @@ namespace CALBEREL.Atlas.Connection
 
         private void StartReconnectTimerIfRequired()
         {
-            var timer = TimeSpan.Zero;
+            var waitTime = TimeSpan.Zero;
 
             // At or above CountOfFastConnectionRetries the connector's own wait time is preferred.
             // A value of zero, or a connector without that interface, falls back to the configured
@@ -470,14 +470,14 @@ namespace CALBEREL.Atlas.Connection
                 IATClientConnectorGetReconnectWaitTime getter = m_decoratedConnector as IATClientConnectorGetReconnectWaitTime;
                 if (getter != null)
                 {
-                    timer = TimeSpan.FromSeconds(getter.WaitTimeBeforeReconnectInSeconds);
+                    waitTime = TimeSpan.FromSeconds(getter.WaitTimeBeforeReconnectInSeconds);
                 }
 
-                if (timer == TimeSpan.Zero)
+                if (waitTime == TimeSpan.Zero)
                 {
-                    timer = ATClientConnectionConfiguration.GetReconnectTimeIntervall();
+                    waitTime = ATClientConnectionConfiguration.GetReconnectTimeIntervall();
                 }
-                StartReconnectTimerIfRequired(timer);
+                StartReconnectTimerIfRequired(waitTime);
             }
             else
             {

@@ -87,7 +87,7 @@ namespace CALBEREL.Atlas.Connection
                 DeletePassword(a_key);
                 // Permanent saving maps to LocalMachine persistence, which survives logoff;
                 // otherwise the entry lives only for the current logon session.
-                var credPersist = (CredentialStoreApi.CredPersist)(a_savePasswordPermanent ? CredentialStoreApi.CredPersist.LocalMachine : CredentialStoreApi.CredPersist.Session);
+                var credPersist = a_savePasswordPermanent ? CredentialStoreApi.CredPersist.LocalMachine : CredentialStoreApi.CredPersist.Session;
 
                 switch (a_loginData.LoginMode)
                 {
