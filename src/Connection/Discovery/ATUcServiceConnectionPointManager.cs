@@ -23,8 +23,8 @@ namespace CALBEREL.Atlas.Connection.Discovery
         /// </summary>
         private const string KeywordFind = "453C8285-655F-4005-8109-AD99337086BA";
 
-        private const string Keyword2 = "XPhone Connect Server";
-        private const string Keyword3 = "CALBEREL";
+        private const string KeywordProductName = "XPhone Connect Server";
+        private const string KeywordCompanyName = "CALBEREL";
 
         private const string AdsNameBase = "XPhone Connect Server";
 
@@ -387,7 +387,7 @@ namespace CALBEREL.Atlas.Connection.Discovery
 
         private string[] GetKeywords()
         {
-            return new string[] { KeywordFind, Keyword2, Keyword3 };
+            return new string[] { KeywordFind, KeywordProductName, KeywordCompanyName };
         }
 
         // static-Helper

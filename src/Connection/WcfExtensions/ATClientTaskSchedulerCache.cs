@@ -99,7 +99,7 @@ namespace CALBEREL.Atlas.Connection.WcfExtensions
             }
 
             SchedulerContainer schedulerContainer;
-            var success = TryGetCurrentTaskScheduler(a_sessionId, a_syncContextName, out schedulerContainer);
+            TryGetCurrentTaskScheduler(a_sessionId, a_syncContextName, out schedulerContainer);
 
             a_taskQueue = schedulerContainer.TaskQueue;
 
