@@ -79,7 +79,7 @@ namespace CALBEREL.Atlas.Remoting.SSPI
 			{
 				// The return code is ignored. The handle is invalidated so it is never freed
 				// twice.
-				uint res = ATSecur32.FreeCredentialsHandle(ref m_hCredential);
+				ATSecur32.FreeCredentialsHandle(ref m_hCredential);
 				// there is no error check because this function is called with the garbage collector
 				// during this call exceptions (new exceptions) are ignored!
 				m_hCredential.Invalidate();

@@ -55,15 +55,15 @@ namespace CALBEREL.Atlas.Remoting.SSPI
             //
             // Prepare the buffer for output and input:
             //
-            ATSSPISecurityBuffer buf0 = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_TOKEN, m_credential.Package.MaxToken);
+            ATSSPISecurityBuffer outTokenBuffer = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_TOKEN, m_credential.Package.MaxToken);
             // Both token buffers are sized to the package's MaxToken so any handshake token fits.
             // They are created once and reused for every round of the handshake.
             m_outBuf = new ATSSPISecurityBufferDescription();
-            m_outBuf.AddBuffer(buf0);
-            ATSSPISecurityBuffer buf1 = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_TOKEN, m_credential.Package.MaxToken);
+            m_outBuf.AddBuffer(outTokenBuffer);
+            ATSSPISecurityBuffer inTokenBuffer = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_TOKEN, m_credential.Package.MaxToken);
             // Receives the peer's token on each round.
             m_inBuf = new ATSSPISecurityBufferDescription();
-            m_inBuf.AddBuffer(buf1);
+            m_inBuf.AddBuffer(inTokenBuffer);
         }
 
         /// <summary>
@@ -614,7 +614,7 @@ namespace CALBEREL.Atlas.Remoting.SSPI
                 //
                 // Fill the out buffer
                 //
-                bufOut = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_DATA, (uint)0);
+                bufOut = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_DATA, 0);
 
                 //
                 // Create the buffer description
@@ -696,7 +696,7 @@ namespace CALBEREL.Atlas.Remoting.SSPI
                 //
                 // Fill buffer    2  (SECBUFFER_PADDING - padding)
                 //
-                bufPadding = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_PADDING, (uint)sizes.cbBlockSize);
+                bufPadding = new ATSSPISecurityBuffer(ATSecur32.SECBUFFER_TYPE.SECBUFFER_PADDING, sizes.cbBlockSize);
 
                 //
                 // Create the buffer description
@@ -813,13 +813,13 @@ namespace CALBEREL.Atlas.Remoting.SSPI
             // The SSPI context is deleted on both paths, including from the finalizer.
             if (m_context.Valid)
             {
-                uint l_ret = ATSecur32.DeleteSecurityContext(ref m_context);
+                ATSecur32.DeleteSecurityContext(ref m_context);
                 m_context.Invalidate();
             }
 
             // Managed buffer objects are disposed only on an explicit Dispose, since from the
             // finalizer they may already have been finalized.
-            if (a_indispose == true)
+            if (a_indispose)
             {
                 if (m_outBuf != null)
                 {

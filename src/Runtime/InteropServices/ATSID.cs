@@ -41,7 +41,7 @@ namespace CALBEREL.Atlas.Runtime.InteropServices
 			{
 				// Pinned only so IsValidSid can read the array in place. The caller's array is
 				// kept as is, not copied, so later changes to it show through.
-				hMem = GCHandle.Alloc((object)a_sid, GCHandleType.Pinned);
+				hMem = GCHandle.Alloc(a_sid, GCHandleType.Pinned);
 				IntPtr memptr = hMem.AddrOfPinnedObject();
 				if (!ATAdvapi32.IsValidSid(memptr))
 				{
@@ -115,7 +115,7 @@ namespace CALBEREL.Atlas.Runtime.InteropServices
 				}
 				ATSID sid = new ATSID();
 				sid.m_sid = new byte[sidSize];
-				hMem = GCHandle.Alloc((object)sid.m_sid, GCHandleType.Pinned);
+				hMem = GCHandle.Alloc(sid.m_sid, GCHandleType.Pinned);
 				string domain = null;
 				if (domainSize > 0)
 				{
@@ -157,7 +157,7 @@ namespace CALBEREL.Atlas.Runtime.InteropServices
 				GCHandle hMem = new GCHandle();
 				try
 				{
-					hMem = GCHandle.Alloc((object)m_sid, GCHandleType.Pinned);
+					hMem = GCHandle.Alloc(m_sid, GCHandleType.Pinned);
 					uint nameSize = 0;
 					uint domainSize = 0;
 					ATAdvapi32.SID_NAME_USE sidUse = ATAdvapi32.SID_NAME_USE.SidTypeInvalid;
@@ -201,7 +201,7 @@ namespace CALBEREL.Atlas.Runtime.InteropServices
 			GCHandle hMem = new GCHandle();
 			try
 			{
-				hMem = GCHandle.Alloc((object)m_sid, GCHandleType.Pinned);
+				hMem = GCHandle.Alloc(m_sid, GCHandleType.Pinned);
 				IntPtr memptr = hMem.AddrOfPinnedObject();
 				ATAdvapi32.SID sid = (ATAdvapi32.SID)Marshal.PtrToStructure(memptr, typeof(ATAdvapi32.SID));
 				StringBuilder sidstr = new StringBuilder(28);
