@@ -367,8 +367,7 @@ namespace CALBEREL.Atlas.ScheduleCollection
 
         private ATScheduledDaysImpl GetDayForDayOfTheWeek(DayOfWeek day)
         {
-            var day1 = _days.FirstOrDefault(x => x.Days.IsEqual(day));
-            return day1;
+            return _days.FirstOrDefault(x => x.Days.IsEqual(day));
         }
 
         /// <summary>
