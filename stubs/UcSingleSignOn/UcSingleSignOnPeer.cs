@@ -141,7 +141,7 @@ namespace CALBEREL.Atlas.UcSingleSignOn
             {
                 CheckLock(a_lockId);
                 var flags = ATUcSsoSessionStateFlags.None;
-                if (ATClientConnectorUcSsoConfigManager.Instance.WasConnectedBeforeOnThisMachine == true)
+                if (ATClientConnectorUcSsoConfigManager.Instance.WasConnectedBeforeOnThisMachine)
                 {
                     flags |= ATUcSsoSessionStateFlags.WasUserConnectedBefore;
                 }
