@@ -92,12 +92,12 @@ namespace CALBEREL.Atlas.ScheduleCollection
             List<ATScheduledDaysDto> days = new List<ATScheduledDaysDto>();
             foreach (IATScheduledDays d in readonlyObj.Days)
             {
-                List<(DateTime start, DateTime end)> exList = new List<(DateTime start, DateTime end)>();
-                foreach (IATScheduledTime e in d.Times)
+                List<(DateTime start, DateTime end)> times = new List<(DateTime start, DateTime end)>();
+                foreach (IATScheduledTime time in d.Times)
                 {
-                    exList.Add((e.Start, e.End));
+                    times.Add((time.Start, time.End));
                 }
-                days.Add(new ATScheduledDaysDto() { Days = d.Days, Times = exList });
+                days.Add(new ATScheduledDaysDto() { Days = d.Days, Times = times });
             }
 
             List<ATScheduledExclusionDto> exclusions = new List<ATScheduledExclusionDto>();
@@ -212,8 +212,8 @@ namespace CALBEREL.Atlas.ScheduleCollection
             try
             {
                 // check, if dates are in past (old exclusion without annual = true)
-                int year = start.Year;
-                int addYears = end.Year;
+                int startYear = start.Year;
+                int endYear = end.Year;
                 int diffYears = 0;
                 // Annual exclusions that already ended are shifted to this year, or the next if
                 // this year's date has passed too; the span in years is kept. Example: 2019-12-24
@@ -222,40 +222,40 @@ namespace CALBEREL.Atlas.ScheduleCollection
                 {
                     if (end != DateTime.MinValue && end < DateTime.Now)
                     {
-                        // years shortern with this foluw: add this difference to year and addYears
-                        diffYears = addYears - year;
-                        year = start.Year + (DateTime.Now.Year - start.Year);
+                        // years shortern with this foluw: add this difference to startYear and endYear
+                        diffYears = endYear - startYear;
+                        startYear = start.Year + (DateTime.Now.Year - start.Year);
                         // Reduces to DateTime.Now.Year + diffYears, so the end lands diffYears
                         // after the new start year.
-                        addYears = end.Year + (DateTime.Now.Year - end.Year) + diffYears;
+                        endYear = end.Year + (DateTime.Now.Year - end.Year) + diffYears;
 
                         // check, if date is in past by month and day
-                        DateTime newEnd = end.AddYears(addYears - end.Year);
+                        DateTime newEnd = end.AddYears(endYear - end.Year);
                         if (newEnd < DateTime.Now)
                         {
-                            year++;
-                            addYears++;
+                            startYear++;
+                            endYear++;
                         }
                     }
                     else if (end == DateTime.MinValue && start < DateTime.Now)
                     {
-                        year = start.Year + (DateTime.Now.Year - start.Year);
+                        startYear = start.Year + (DateTime.Now.Year - start.Year);
 
                         // check, if date is in past by month and day
-                        DateTime newStart = start.Date.AddYears(year - start.Year);
+                        DateTime newStart = start.Date.AddYears(startYear - start.Year);
                         if (newStart < DateTime.Today)
                         {
-                            year++;
+                            startYear++;
                         }
                     }
                 }
 
                 // Rebuilding the date keeps the time only to the second and sets Kind to
                 // Unspecified; AddYears turns February 29 into February 28 outside leap years.
-                start = new DateTime(start.Year, start.Month, start.Day, start.Hour, start.Minute, start.Second).AddYears(year - start.Year);
+                start = new DateTime(start.Year, start.Month, start.Day, start.Hour, start.Minute, start.Second).AddYears(startYear - start.Year);
                 if (end != DateTime.MinValue)
                 {
-                    end = new DateTime(end.Year, end.Month, end.Day, end.Hour, end.Minute, end.Second).AddYears(addYears - end.Year);
+                    end = new DateTime(end.Year, end.Month, end.Day, end.Hour, end.Minute, end.Second).AddYears(endYear - end.Year);
                 }
 
                 _exclusions.Add(new ATScheduledExclusionImpl(id, name, description, annual, start, end));
@@ -308,14 +308,14 @@ namespace CALBEREL.Atlas.ScheduleCollection
                     scheduledDays = new List<ATScheduledDays>();
                     foreach (ATScheduledDaysImpl day in _days)
                     {
-                        var t = new List<ATScheduledTime>();
+                        var times = new List<ATScheduledTime>();
                         foreach (IATScheduledTime time in day.Times)
                         {
-                            t.Add(new ATScheduledTime(time.Start, time.End));
+                            times.Add(new ATScheduledTime(time.Start, time.End));
                         }
                         
                         // The cast works only while both day enums use the same bit values.
-                        scheduledDays.Add(new ATScheduledDays((ATDaysOfWeek)day.Days, t));
+                        scheduledDays.Add(new ATScheduledDays((ATDaysOfWeek)day.Days, times));
                     }
                 }
 
@@ -413,12 +413,12 @@ namespace CALBEREL.Atlas.ScheduleCollection
                 // insert days
                 foreach (ATScheduledDaysImpl day in _daysOrig)
                 {
-                    List<(DateTime start, DateTime end)> list = new List<(DateTime start, DateTime end)>();
+                    List<(DateTime start, DateTime end)> times = new List<(DateTime start, DateTime end)>();
                     foreach (IATScheduledTime time in day.Times)
                     {
-                        list.Add((time.Start, time.End));
+                        times.Add((time.Start, time.End));
                     }
-                    newScheduledWeek.AddDays(day.Days, list);
+                    newScheduledWeek.AddDays(day.Days, times);
                 }
 
                 // insert exclusions
@@ -603,25 +603,25 @@ namespace CALBEREL.Atlas.ScheduleCollection
                     else
                     {
                         // Moves the start into the current year, e.g. an exclusion from 2019 gets
-                        // future = 5 in 2024.
-                        int future = now.Year - e.Start.Year;
+                        // yearsSinceStart = 5 in 2024.
+                        int yearsSinceStart = now.Year - e.Start.Year;
 
                         // reoccuring exclusion for the complete day
                         if (e.IsForTheCompleteDay)
                         {
                             // Whole-day entries lose their end and stay open-ended.
-                            e.Update(e.Name, e.Description, e.Annual, e.Start.AddYears(future), DateTime.MinValue);
+                            e.Update(e.Name, e.Description, e.Annual, e.Start.AddYears(yearsSinceStart), DateTime.MinValue);
                         }
                         // exclusion for multiple day(s)
                         else if (e.IsForMoreDays)
                         {
-                            e.Update(e.Name, e.Description, e.Annual, e.Start.AddYears(future), e.End.AddYears(future));
+                            e.Update(e.Name, e.Description, e.Annual, e.Start.AddYears(yearsSinceStart), e.End.AddYears(yearsSinceStart));
                         }
                         // exclusion for minutes
                         else
                         {
                             // Short exclusions go on to next year when this year's date has passed too.
-                            int years = e.Start.AddYears(future).Date < now.Date ? future + 1 : future;
+                            int years = e.Start.AddYears(yearsSinceStart).Date < now.Date ? yearsSinceStart + 1 : yearsSinceStart;
                             e.Update(e.Name, e.Description, e.Annual, e.Start.AddYears(years), e.End.AddYears(years));
                         }
                     }

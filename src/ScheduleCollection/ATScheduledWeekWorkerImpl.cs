@@ -404,21 +404,21 @@ namespace CALBEREL.Atlas.ScheduleCollection
                 {
                     return (now.AddDays(1)).Date;
                 }
-                var time = GetDayForDayOfTheWeek(now.DayOfWeek);
-                if (time == null)
+                var day = GetDayForDayOfTheWeek(now.DayOfWeek);
+                if (day == null)
                 {
                     return (now.AddDays(1)).Date;
                 }
 
-                foreach (var i in time.Times)
+                foreach (var time in day.Times)
                 {
-                    if (now.TimeOfDay <= i.Start.TimeOfDay)
+                    if (now.TimeOfDay <= time.Start.TimeOfDay)
                     {
-                        return new DateTime(now.Year, now.Month, now.Day, i.Start.Hour, i.Start.Minute, i.Start.Second);
+                        return new DateTime(now.Year, now.Month, now.Day, time.Start.Hour, time.Start.Minute, time.Start.Second);
                     }
-                    else if (now.TimeOfDay > i.Start.TimeOfDay && now.TimeOfDay < i.End.TimeOfDay)
+                    else if (now.TimeOfDay > time.Start.TimeOfDay && now.TimeOfDay < time.End.TimeOfDay)
                     {
-                        return new DateTime(now.Year, now.Month, now.Day, i.End.Hour, i.End.Minute, i.End.Second);
+                        return new DateTime(now.Year, now.Month, now.Day, time.End.Hour, time.End.Minute, time.End.Second);
                     }
                 }
                 return (now.AddDays(1)).Date;
