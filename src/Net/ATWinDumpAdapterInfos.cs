@@ -59,8 +59,7 @@ namespace CALBEREL.Atlas.Net
             try
             {
                 m_workingPattern = a_alternativePattern ?? m_adapterLineDefaultPattern;
-                var b = TryGetWinDumpAdapter(a_windumpPath, out m_adapterlist, out a_errorMsg);
-                return b;
+                return TryGetWinDumpAdapter(a_windumpPath, out m_adapterlist, out a_errorMsg);
             }
             catch (Exception e)
             {
@@ -154,7 +153,7 @@ namespace CALBEREL.Atlas.Net
         private bool TryGetWinDumpAdapter(string a_windumpPath, out List<ATWinDumpAdapter> a_adapter, out string a_error)
         {
             a_error = "";
-            var b = false;
+            var hasRun = false;
             a_adapter = new List<ATWinDumpAdapter>();
             Process process = null;
             try
@@ -182,7 +181,7 @@ namespace CALBEREL.Atlas.Net
                         Match maWinDump = m_workingPattern.Match(adapterLine);
                         if (maWinDump.Success)
                         {
-                            var isLookback = false;
+                            var isLoopback = false;
                             var name = "empty";
                             var description = "";
                             int index;
@@ -205,11 +204,11 @@ namespace CALBEREL.Atlas.Net
                             {
                                 // Compared case-insensitively, because the default pattern accepts
                                 // both "Loopback" and "LoopBack".
-                                isLookback = maWinDump.Groups["loopback"].ToString().ToLower() == "loopback";
+                                isLoopback = maWinDump.Groups["loopback"].ToString().ToLower() == "loopback";
                             }
                             if (index != -1 && !adapterTempList.ContainsKey(index))
                             {
-                                var item = new ATWinDumpAdapter(index, name, description, isLookback);
+                                var item = new ATWinDumpAdapter(index, name, description, isLoopback);
                                 Log.TRACE(() => $"ATWinDumpAdapter => {item.ToString()}");
                                 adapterTempList.Add(index, item);
                             }
@@ -232,7 +231,7 @@ namespace CALBEREL.Atlas.Net
                 {
                     a_adapter = adapterTempList.Values.ToList();
                 }
-                b = true;
+                hasRun = true;
             }
             catch (Exception e)
             {
@@ -252,11 +251,11 @@ namespace CALBEREL.Atlas.Net
                     process.Close();
                 }
             }
-            if (!b)
+            if (!hasRun)
             {
                 a_adapter = null;
             }
-            return b;
+            return hasRun;
         }
     }
 
